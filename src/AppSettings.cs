@@ -2,7 +2,6 @@ using DimIQ.Models;
 using Microsoft.Win32;
 using Notification.Wpf;
 using SolidWorksTools;
-using SwR.ProductLicensing;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

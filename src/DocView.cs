@@ -1,4 +1,3 @@
-using SolidWorks.Interop.model3D;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
 

@@ -51,12 +51,15 @@ namespace DimIQ
             return 0;
         }
 
-        protected void DetachEventHandlers()
+        /// <summary>Subscribes the handlers of this document's own events; the subclasses know which.</summary>
+        public virtual bool AttachEventHandlers() => true;
+
+        public virtual void DetachEventHandlers()
         {
             mvManager.DestroyNotify2 -= OnModViewDestroy;
             mvManager.RepaintNotify -= OnModViewRepaint;
 
-            _swAddin.ModelDocumentEvent.RemoveAll(item => item.model == document);
+            _swAddin.DetachModelEventHandler(document);
         }
 
 
@@ -80,60 +83,18 @@ namespace DimIQ
 
         public int OnModifyDone()
         {
-            try
-            {
-                if (!_swAddin.ChangedDimension.HasChanged)
-                {
-                    return 0;
-                }
-
-                var modifiedId = _swAddin.ChangedDimension.Id;
-                var oldValue = _swAddin.ChangedDimension.OldValue;
-                var newValue = _swAddin.ChangedDimension.NewValue;
-
-                // Reset comes before the parameter lookup, so a failed lookup below never leaves
-                // the change pending.
-                _swAddin.ChangedDimension.Reset();
-
-                // Parameters that are not dimensions fail here and are swallowed by the catch.
-                var dimension = (Dimension) document.Parameter(modifiedId);
-
-                _swAddin.DimensionCache.AddOrReplaceDimension(document, _swAddin, dimension);
-            }
-            catch (Exception e)
-            {
-                
-                // Catching any exceptions as a result of accessing parameters that don't exist as Dimensions.
-                // eg dimension reference, own dimensions.
-
-            }
-
             return 0;
         }
 
         /// <summary>
-        /// Acts only when the closing document is the active one. Detailing state is cleared only
-        /// when it belongs to this drawing.
+        /// Acts only when the closing document is the active one.
         /// </summary>
         public int OnPreCloseDoc(string docTitle)
         {
-            if (_swAddin.ActiveSwDocument == document)
+            if (_swAddin.SwApp.ActiveDoc == document)
             {
                 DetachEventHandlers();
-                _swAddin.ClearObjects();
-
-                if (_swAddin.DetailingDoc is null)
-                {
-                    return 0;
-                }
-                
-                if (_swAddin.DetailingDoc.DwgDoc == document)
-                {
-                    _swAddin.DetailingDoc.CheckArrangeDialog = null;
-                    _swAddin.DetailingDoc.MeasureTool = null;
-                    _swAddin.DetailingDoc.CheckingEnvironment = null;
-                    _swAddin.DetailingDoc = null;
-                }
+                _swAddin.RemoveDocViewModels(document);
             }
 
             return 0;

@@ -23,6 +23,28 @@ namespace DimIQ
             _xmlDrawingData = xmlDrawingData;
         }
 
+        public override bool AttachEventHandlers()
+        {
+            doc.ClearSelectionNotify += OnClearSelection;
+            doc.DeleteSelectionPreNotify += OnDeleteSelection;
+            doc.NewSelectionNotify += OnNewSelection;
+            doc.SaveToStorageNotify += OnSaveToStorage;
+            doc.DestroyNotify2 += OnDestroy;
+            doc.FileSaveNotify += OnSaveDrawing;
+            return true;
+        }
+
+        public override void DetachEventHandlers()
+        {
+            doc.ClearSelectionNotify -= OnClearSelection;
+            doc.DeleteSelectionPreNotify -= OnDeleteSelection;
+            doc.NewSelectionNotify -= OnNewSelection;
+            doc.SaveToStorageNotify -= OnSaveToStorage;
+            doc.DestroyNotify2 -= OnDestroy;
+            doc.FileSaveNotify -= OnSaveDrawing;
+            base.DetachEventHandlers();
+        }
+
         /// <summary>
         /// Writes any moved inspection balloon offsets back into the drawing's XML data once the
         /// selection is cleared.

@@ -1,4 +1,3 @@
-using DimIQ.Cache;
 using DimIQ.Data;
 using DimIQ.Models;
 using Notification.Wpf;

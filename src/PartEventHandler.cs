@@ -10,9 +10,22 @@ namespace DimIQ
         {
             this.doc = (PartDoc) document;
         }
+        public override bool AttachEventHandlers()
+        {
+            doc.DestroyNotify += OnDestroy;
+            doc.NewSelectionNotify += OnNewSelection;
+            return true;
+        }
+
+        public override void DetachEventHandlers()
+        {
+            doc.DestroyNotify -= OnDestroy;
+            doc.NewSelectionNotify -= OnNewSelection;
+            base.DetachEventHandlers();
+        }
+
         /// <summary>
-        /// Unsubscribes this document's handlers and removes it from the add-in's
-        /// ModelDocumentEvent list.
+        /// Unsubscribes this document's handlers and removes it from the add-in's document table.
         /// </summary>
         public int OnDestroy()
         {

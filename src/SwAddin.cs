@@ -1,4 +1,3 @@
-using DordaFen;
 using DimIQ.Data;
 using DimIQ.Licensing;
 using DimIQ.SwxMethods;
@@ -238,11 +237,11 @@ namespace DimIQ
 
             #region Spelling Dictionary
 
-            string language = AppSettings.GetRegValueString("Language"); // Read reg value
+            string language = AppSettings.GetRegValueString("Language", true); // Read reg value
             if (language == null || language == "")
             {
                 language = HelperMethods.GetLanguage(iSwApp);  // Get last saved language
-                AppSettings.SetRegValue("Language", language); // Record language in registry
+                AppSettings.SetRegValue("Language", language, true); // Record language in registry
             }
 
             DictionaryPaths = HelperMethods.GetSpellingDictionaryPaths(iSwApp, language);
@@ -565,13 +564,13 @@ namespace DimIQ
         {
             // ref lets the dialog replace the shared dictionary instance itself during
             // construction, not only its contents.
-            var viewModel = new SettingsViewModel(licenseTier: 0, this, SwApp.ActiveDoc, ref _xmlDrawingData);
+            var viewModel = new SettingsViewModel(activeTabIndex: 0, this, SwApp.ActiveDoc, ref _xmlDrawingData);
             OpenDimIqDialog(viewModel);
         }
 
         public void OpenDimIqPremium()
         {
-            var viewModel = new SettingsViewModel(licenseTier: 2, this, SwApp.ActiveDoc, ref _xmlDrawingData);
+            var viewModel = new SettingsViewModel(activeTabIndex: 2, this, SwApp.ActiveDoc, ref _xmlDrawingData);
             OpenDimIqDialog(viewModel);
         }
 
@@ -914,7 +913,7 @@ namespace DimIQ
                 {
                     var click = new Action(() => OpenDimIqPremium());
                     HelperMethods.ShowToast(DimIqLicenseInfo.NotifyTitle, DimIqLicenseInfo.NotifyMessage,
-                        NotificationType.Information, clickAction: click, duration: 6);
+                        NotificationType.Information, onClickAction: click, delaySeconds: 6);
                 }
             }
             catch (Exception)

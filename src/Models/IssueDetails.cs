@@ -196,7 +196,7 @@ namespace DimIQ.Models
             bool zoomedToItem = false;
             _swDwg.ClearSelection2(true);
 
-            if(_issueType == IssueType_e.DatumTag)
+            if(_issueType == IssueType_e.Datum)
             {
                 zoomedToItem = General.ZoomToDatumOrTarget(_swDwg, _issueDetails);
             }

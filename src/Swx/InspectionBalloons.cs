@@ -4,7 +4,6 @@ using System.Linq;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
 using System.Windows.Forms;
-using SolidWorks.Interop.swdocumentmgr;
 using DimIQ.SwxMethods;
 using View = SolidWorks.Interop.sldworks.View;
 

@@ -133,7 +133,7 @@ namespace DimIQ.SwxMethods
                 System.Runtime.InteropServices.ComTypes.STATSTG iStreamStats = new System.Runtime.InteropServices.ComTypes.STATSTG();
                 // STATFLAG_NONAME asks only for the size, so no name string is allocated. cbSize
                 // sets the buffer to the whole stream.
-                iStr.Stat(out iStreamStats, (int)System.Runtime.InteropServices.ComTypes.STATFLAG.STATFLAG_NONAME);
+                iStr.Stat(out iStreamStats, 1); // STATFLAG_NONAME
                 byte[] iByte = new byte[iStreamStats.cbSize];
                 IntPtr iRecordsByte = new IntPtr(0);
                 // The whole stream is read in one call. A zero pointer means the count of bytes

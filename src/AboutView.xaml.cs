@@ -1,0 +1,9 @@
+using System.Windows;
+
+namespace DimIQ
+{
+    public partial class AboutView : Window
+    {
+        public AboutView() => InitializeComponent();
+    }
+}

@@ -1,0 +1,9 @@
+using System.Windows;
+
+namespace DimIQ
+{
+    public partial class SettingsView : Window
+    {
+        public SettingsView() => InitializeComponent();
+    }
+}

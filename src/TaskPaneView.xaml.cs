@@ -1,0 +1,9 @@
+using System.Windows.Controls;
+
+namespace DimIQ
+{
+    public partial class TaskPaneView : UserControl
+    {
+        public TaskPaneView() => InitializeComponent();
+    }
+}
