@@ -1,0 +1,156 @@
+using System.Collections.Generic;
+using System.Linq;
+using DimIQ.Models;
+using DimIQ.SwxMethods;
+using SolidWorks.Interop.sldworks;
+using Xunit;
+
+namespace DimIQ.Tests
+{
+    public class SheetReadingTests
+    {
+        private static readonly List<ToleranceModel> Tolerances = ToleranceModel.InitializeDefaultTolerances().ToList();
+
+        public SheetReadingTests()
+        {
+            Registry.Reset();
+            Registry.Settings(); // every check then reads as switched on
+        }
+
+        private static DrawingData ReadBothSheets(DrawingDoc dwg, Dictionary<string, string> store)
+        {
+            ThirdPartyStorage.StoreDrawingData(dwg, Tolerances, ref store, true, "Fine");
+            dwg.ActivateSheet("Sheet2");
+            ThirdPartyStorage.StoreDrawingData(dwg, Tolerances, ref store, true, "Fine");
+            return ThirdPartyStorage.ReadXMLDrawingData(dwg, ref store);
+        }
+
+        private static string[] Items(ISheetData[] data, int sheet) => (data.Single(s => s.SheetIndex == sheet).Details ?? new Details[0]).Select(d => d.Item).ToArray();
+        private static string[] Views(ISheetData[] data, int sheet) => data.Single(s => s.SheetIndex == sheet).Details.Select(d => d.ViewName).ToArray();
+
+        [Fact]
+        public void StoreDrawingData_keeps_what_each_reader_found_on_each_sheet()
+        {
+            var (_, dwg) = TestDrawing.Make();
+            var data = ReadBothSheets(dwg, new Dictionary<string, string>());
+
+            Assert.Equal(new[] { 1, 2 }, data.SheetIndiciesWithData);
+            Assert.Equal("Fine", data.TolClass);
+            Assert.Contains("REMOVE ALL BURRS", Items(data.Annotations, 1));
+            Assert.Contains("PART NUMBER", Items(data.Annotations, 1));
+            Assert.Equal(new[] { "25 mm±0" }, Items(data.DanglingDims, 1));
+            Assert.Equal(new[] { "12 (override)" }, Items(data.DimOverrides, 1));
+            Assert.Equal(new[] { "7" }, Items(data.HiddenDims, 1));
+            Assert.Equal(new[] { "10 mm±0.02", "0.05" }, Items(data.TolThresholdDims, 1));
+            Assert.Equal(new[] { "1", "X" }, Items(data.Balloons, 1));
+            Assert.Equal(new[] { "Balloon2 (Text: X)" }, Items(data.BalloonOverrides, 1));
+            Assert.Equal(new[] { "1", "2" }, Items(data.BomItems, 1));
+            Assert.Equal(new[] { "A", "B" }, Items(data.Datums, 1));
+            Assert.Equal(new[] { "A1" }, Items(data.DatumTargets, 1));
+            Assert.Equal(new[] { "A1" }, Items(data.DanglingDatumTargets, 1));
+            Assert.Equal(new[] { "A", "C" }, Items(data.RefDatums, 1));
+            Assert.Equal(new[] { "Drawing View2" }, Views(data.InvalidViewProjections, 1));
+
+            Assert.Equal(new[] { "Drawing View4" }, Views(data.HiddenViews, 2));
+            Assert.Equal(new[] { "Flat Pattern" }, Views(data.MismatchScaleViews, 2));
+            Assert.Equal(new[] { true }, data.MismatchScaleViews.Single(s => s.SheetIndex == 2).FlatPattern);
+            Assert.Equal(new[] { "A" }, Items(data.LabelledViews, 2));
+            Assert.Equal(new[] { "Drawing View7" }, Views(data.InvalidViewProjections, 2));
+            Assert.Empty(data.DanglingDims.Single(s => s.SheetIndex == 2).Details ?? new Details[0]);
+        }
+
+        [Fact]
+        public void A_check_switched_off_stores_nothing_for_it()
+        {
+            AppSettings.SetRegValue("DanglingDims", 0);
+            AppSettings.SetRegValue("HiddenViews", 0);
+            var (_, dwg) = TestDrawing.Make();
+            var data = ReadBothSheets(dwg, new Dictionary<string, string>());
+
+            Assert.Equal(new[] { 2 }, data.DanglingDims.Select(s => s.SheetIndex));
+            Assert.Equal(new[] { 2 }, data.HiddenViews.Select(s => s.SheetIndex));
+            Assert.Equal(new[] { 1, 2 }, data.DimOverrides.Select(s => s.SheetIndex));
+        }
+
+        [Fact]
+        public void Renamed_moved_and_removed_sheets_keep_the_stored_data_in_step()
+        {
+            var (_, dwg) = TestDrawing.Make();
+            var store = new Dictionary<string, string>();
+            ReadBothSheets(dwg, store);
+
+            var before = General.GetSheetOrder(dwg);
+            dwg.Sheets[1].SetName("Details");
+            var renamed = General.GetSheetOrder(dwg);
+            Assert.True(General.SheetRenamed(renamed, before));
+            ThirdPartyStorage.UpdateRenamedSheet(dwg, before, renamed, ref store);
+            var data = ThirdPartyStorage.ReadXMLDrawingData(dwg, ref store);
+            Assert.Equal("Details", data.HiddenViews.Single(s => s.SheetIndex == 2).Details.Single().SheetName);
+
+            dwg.MoveSheet("Details", 0);
+            var moved = General.GetSheetOrder(dwg);
+            Assert.True(General.SheetOrderChanged(moved, renamed));
+            ThirdPartyStorage.SwapStoredSheetIndicies(dwg, renamed, moved, ref store);
+            data = ThirdPartyStorage.ReadXMLDrawingData(dwg, ref store);
+            Assert.Equal(1, data.HiddenViews.Single(s => s?.Details?.Length > 0).SheetIndex);
+            Assert.Equal(2, data.DanglingDims.Single(s => s?.Details?.Length > 0).SheetIndex);
+
+            dwg.DeleteSheet("Details");
+            var removed = General.GetSheetOrder(dwg);
+            Assert.True(General.SheetRemoved(removed, moved));
+            ThirdPartyStorage.ShiftStoredSheetIndiciesOnRemoveSheet(dwg, moved, removed, ref store);
+            data = ThirdPartyStorage.ReadXMLDrawingData(dwg, ref store);
+            Assert.Equal(1, data.DanglingDims.Single(s => s?.Details?.Length > 0).SheetIndex);
+            Assert.DoesNotContain(data.HiddenViews, s => s?.Details?.Length > 0);
+        }
+
+        [Fact]
+        public void Data_written_to_the_drawing_reads_back_into_a_fresh_dictionary()
+        {
+            var (app, dwg) = TestDrawing.Make();
+            var store = new Dictionary<string, string>();
+            ReadBothSheets(dwg, store);
+
+            ThirdPartyStorage.WriteXMLDataToStorage(app, dwg, store);
+            var fresh = new Dictionary<string, string>();
+            var data = ThirdPartyStorage.ReadXMLDrawingData(dwg, ref fresh);
+
+            Assert.Equal(store[dwg.GetPathName().ToLower()], fresh[dwg.GetPathName().ToLower()]);
+            Assert.Equal(new[] { 1, 2 }, data.SheetIndiciesWithData);
+            Assert.Equal("", ThirdPartyStorage.ReadXMLDrawingData(new DrawingDoc("/drawings/New.SLDDRW"), ref fresh).TolClass ?? "");
+        }
+
+        [Fact]
+        public void Data_is_not_written_into_a_drawing_that_is_not_the_active_one()
+        {
+            var (app, dwg) = TestDrawing.Make();
+            var other = new DrawingDoc("/drawings/Other.SLDDRW");
+            other.AddSheet("Sheet1");
+            app.OpenDoc(other);
+
+            ThirdPartyStorage.WriteXMLDataToStorage(app, dwg, new Dictionary<string, string> { [dwg.GetPathName().ToLower()] = "<x/>" });
+
+            Assert.Empty(dwg.ThirdPartyStreams);
+        }
+
+        [Fact]
+        public void Sheet_order_rules_tell_renames_moves_and_removals_apart()
+        {
+            var abc = new List<string> { "A", "B", "C" };
+            Assert.True(General.SheetRenamed(new List<string> { "A", "X", "C" }, abc));
+            Assert.False(General.SheetOrderChanged(new List<string> { "A", "X", "C" }, abc));
+            Assert.True(General.SheetOrderChanged(new List<string> { "C", "A", "B" }, abc));
+            Assert.False(General.SheetRenamed(new List<string> { "C", "A", "B" }, abc));
+            Assert.False(General.SheetOrderChanged(abc, abc));
+            Assert.True(General.SheetRemoved(new List<string> { "A", "C" }, abc));
+            Assert.False(General.SheetRenamed(new List<string> { "A", "C" }, abc));
+
+            var (_, dwg) = TestDrawing.Make();
+            Assert.Equal(1, General.GetCurrentSheetIndex(dwg));
+            Assert.Equal(2, General.GetCurrentSheetIndex(dwg, null, "Sheet2"));
+            Assert.Equal("Sheet2", General.GetSheetNameByIndex(dwg, 2));
+            Assert.Equal("", General.GetSheetNameByIndex(dwg, 3));
+            Assert.Equal(new[] { "Drawing View1", "Drawing View2" }, General.GetSheetViewNames(dwg));
+        }
+    }
+}
