@@ -53,6 +53,11 @@ namespace DimIQ {
         public const string STORE_CHECK_RESULTS = "StoreCheckResults";
         public const string MAX_IGNORE_LVL = "MaxIgnore";
         public const string DEBUG_MODE = "DebugMode";
+        /// <summary>
+        /// Base address of another cloud settings store, such as the replacement in stubs/; when it is
+        /// missing, CloudAppSettings keeps its own addresses.
+        /// </summary>
+        public const string CLOUD_SETTINGS_URL = "CloudSettingsUrl";
         public const string USER_EMAIL = "UserEmail";
         public const string AUTO_CHECK = "NotifyOnSave";
         public const string SKIP_IO = "SkipIO";

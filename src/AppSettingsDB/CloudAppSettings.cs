@@ -21,6 +21,16 @@ namespace DimIQ.AppSettingsDB
         private const string DB_DOWNLOAD_URL="https://cloud.settings-store.example/read?collection=";
 
         /// <summary>
+        /// The address of an action of the settings store: the fixed one, or the one under the base address
+        /// that the CloudSettingsUrl setting names.
+        /// </summary>
+        private static string StoreUrl(string fixedUrl, string action)
+        {
+            string baseUrl = AppSettings.GetRegValueString(AppSettings.CLOUD_SETTINGS_URL, true);
+            return baseUrl == "" ? fixedUrl : baseUrl.TrimEnd('/') + "/" + action + "?collection=";
+        }
+
+        /// <summary>
         /// Retrieve app settings data from APP SETTINGS DB
         /// </summary>
         public static async Task<AppSettingsStruct> RetrieveAppSettings(SwAddin swAddin)
@@ -29,7 +39,7 @@ namespace DimIQ.AppSettingsDB
             HttpClient appSettingsClient = new HttpClient();
 
             // Request data from API           
-            appSettingsClient.BaseAddress = new Uri(DB_DOWNLOAD_URL+"dimiq_app_settings");
+            appSettingsClient.BaseAddress = new Uri(StoreUrl(DB_DOWNLOAD_URL, "read") + "dimiq_app_settings");
             var authenticationBytes = System.Text.Encoding.ASCII.GetBytes("API:API");
             appSettingsClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(authenticationBytes));
 
@@ -106,7 +116,7 @@ namespace DimIQ.AppSettingsDB
             HttpClient dbClient = new HttpClient();
 
             // Request data from API           
-            dbClient.BaseAddress = new Uri(DB_DOWNLOAD_URL + "dimiq_trial_users");
+            dbClient.BaseAddress = new Uri(StoreUrl(DB_DOWNLOAD_URL, "read") + "dimiq_trial_users");
             var authenticationBytes = System.Text.Encoding.ASCII.GetBytes("API:API");
             dbClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(authenticationBytes));
 
@@ -172,7 +182,7 @@ namespace DimIQ.AppSettingsDB
         {
 
             var client = new HttpClient();
-            client.BaseAddress = new Uri(ANALYTICS_URL + endpoint);
+            client.BaseAddress = new Uri(StoreUrl(ANALYTICS_URL, "new") + endpoint);
             var authenticationBytes = System.Text.Encoding.ASCII.GetBytes("API:API");
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(authenticationBytes));
 
