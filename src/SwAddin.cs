@@ -492,7 +492,7 @@ namespace DimIQ
 
             // docViewModels is keyed by the lower-cased path, so paths differing only in case
             // share one view model.
-            var docHandler = (DrawingEventHandler)openDocs[swDwg];
+            var docHandler = openDocs[swDwg] as DrawingEventHandler;
 
             // An existing view model only gets its licence refreshed. The
             // suppressIncompleteCheckToast argument has effect only when a new view model is
