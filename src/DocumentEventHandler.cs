@@ -12,7 +12,7 @@ namespace DimIQ
     /// Base handler for one document. It subscribes to model view destroy and repaint on
     /// construction. DetachEventHandlers undoes this and drops the document from the add-in's list.
     /// </summary>
-    public class DocumentEventHandler
+    public abstract class DocumentEventHandler
     {
         protected ModelDoc2 document;
         private SwAddin _swAddin;
@@ -52,7 +52,7 @@ namespace DimIQ
         }
 
         /// <summary>Subscribes the handlers of this document's own events; the subclasses know which.</summary>
-        public virtual bool AttachEventHandlers() => true;
+        public abstract bool AttachEventHandlers();
 
         public virtual void DetachEventHandlers()
         {

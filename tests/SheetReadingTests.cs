@@ -152,5 +152,34 @@ namespace DimIQ.Tests
             Assert.Equal("", General.GetSheetNameByIndex(dwg, 3));
             Assert.Equal(new[] { "Drawing View1", "Drawing View2" }, General.GetSheetViewNames(dwg));
         }
+    
+        [Fact]
+        public void Zooming_finds_the_item_by_name_on_its_sheet_and_selects_it()
+        {
+            var (_, dwg) = TestDrawing.Make();
+            dwg.ActivateSheet("Sheet2");
+
+            Assert.True(General.ZoomToDim(dwg, new Details { ItemName = "D3@Drawing View1", SheetName = "Sheet1", ViewName = "Drawing View1" }));
+            Assert.Equal("Sheet1", dwg.GetCurrentSheet().GetName());
+            Assert.Same(dwg.Sheets[0].SheetView.GetNextView().DisplayDimensions[2], dwg.SelectionManager.GetSelectedObject6(1, -1));
+
+            Assert.False(General.ZoomToDim(dwg, new Details { ItemName = "Gtol1", SheetName = "Sheet1", ViewName = "Drawing View1" }));
+            Assert.True(General.ZoomToGTol(dwg, new Details { ItemName = "Gtol1", SheetName = "Sheet1", ViewName = "Drawing View1" }));
+            Assert.True(General.ZoomToTable(dwg, new Details { ItemName = "Bill of Materials1", SheetName = "Sheet1", ViewName = "" }));
+            Assert.True(General.ZoomToDatumOrTarget(dwg, new Details { ItemName = "Target A1", SheetName = "Sheet1", ViewName = "Drawing View1" }));
+            Assert.True(General.ZoomToView(dwg, new Details { SheetName = "Sheet2", ViewName = "Drawing View4" }));
+            Assert.False(General.ZoomToAnn(dwg, new Details { ItemName = "Note1", SheetName = "Missing Sheet" }));
+        }
+
+        [Fact]
+        public void Check_results_are_recorded_in_the_drawing_custom_properties()
+        {
+            var (_, dwg) = TestDrawing.Make();
+            General.AddCheckResultCustomProps(dwg, 3, 2, 1);
+            var props = dwg.Extension.get_CustomPropertyManager("").Properties;
+            Assert.Equal("3", props["Dim IQ Minor Issues"]);
+            Assert.Equal("2", props["Dim IQ Major Issues"]);
+            Assert.Equal("1", props["Dim IQ Critical Issues"]);
+        }
     }
 }
