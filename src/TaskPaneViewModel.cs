@@ -24,7 +24,6 @@ namespace DimIQ
         private static int _checksToday;
 
         private readonly SwAddin _swAddin;
-        private readonly DrawingEventHandler _docHandler;
         private readonly ModelDoc2 _swDwg;
         private ObservableCollection<CheckIssueModel> _checkResults = new ObservableCollection<CheckIssueModel>();
         private string _tolClass = ToleranceModel.DEFAULT_TOL;
@@ -36,7 +35,6 @@ namespace DimIQ
         public TaskPaneViewModel(SwAddin swAddin, DrawingEventHandler docHandler, ModelDoc2 swDwg, bool suppressIncompleteCheckToast)
         {
             _swAddin = swAddin;
-            _docHandler = docHandler;
             _swDwg = swDwg;
 
             CheckDrawingCommand = new ViewModelCommand(ExecuteCheckDrawing);

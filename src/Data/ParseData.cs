@@ -69,7 +69,8 @@ namespace DimIQ.Data
             {
                 var items = AllDetails(table).Where(d => int.TryParse(d.Item, out _)).ToList();
                 var numbers = new HashSet<int>(items.Select(d => int.Parse(d.Item)));
-                for (int n = 1; numbers.Count > 0 && n < numbers.Max(); n++)
+                int last = numbers.Count > 0 ? numbers.Max() : 0;
+                for (int n = 1; n < last; n++)
                 {
                     if (numbers.Contains(n)) continue;
                     var next = items.Where(d => int.Parse(d.Item) > n).OrderBy(d => int.Parse(d.Item)).First();
@@ -116,7 +117,8 @@ namespace DimIQ.Data
             if (letters.Count == 0) return null;
 
             bool skipIandO = AppSettings.GetRegValueBool(AppSettings.SKIP_IO);
-            for (char c = 'A'; c < letters.Max(); c++)
+            char last = letters.Max();
+            for (char c = 'A'; c < last; c++)
             {
                 if (letters.Contains(c) || (skipIandO && (c == 'I' || c == 'O' || c == 'Q'))) continue;
                 // An ignored gap was recorded at the item after it, so only its letter is compared.
