@@ -1072,8 +1072,8 @@ namespace DimIQ
                         bool sheetRemoved = General.SheetRemoved(currentSheetOrder, previousSheetOrder);
                         bool hasStoredDataChanged = false;
                         // Only one kind of change is handled per pass, in the order rename,
-                        // reorder, removal. The stored order is replaced only when one of them is
-                        // detected, so the next pass compares against the last handled order.
+                        // reorder, removal. An added sheet changes no stored data, but the stored
+                        // order follows it, so the next pass compares against the current order.
                         if (sheetRenamed)
                         {
                             ThirdPartyStorage.UpdateRenamedSheet(swDwg, previousSheetOrder, currentSheetOrder, ref _xmlDrawingData);
@@ -1095,6 +1095,8 @@ namespace DimIQ
                             hasStoredDataChanged = true;
                             _sheetOrder[swDwg] = currentSheetOrder;
                         }
+                        else if (currentSheetOrder.Count > previousSheetOrder.Count)
+                            _sheetOrder[swDwg] = currentSheetOrder;
 
                         // This runs on the current thread while CheckingSheetOrder is still set,
                         // so the stored data is rewritten before the idle handler can start

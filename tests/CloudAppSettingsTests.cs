@@ -42,6 +42,8 @@ namespace DimIQ.Tests
             var server = new CloudSettingsServer.Server(port);
             server.Start();
             Registry.Reset();
+            // Every Windows has the uninstall key that the trial log reads the installed version from.
+            Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64).CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
             AppSettings.SetRegValue(AppSettings.CLOUD_SETTINGS_URL, server.BaseUrl, true);
             return server;
         }

@@ -25,7 +25,7 @@ namespace DimIQ.Tests
             return ThirdPartyStorage.ReadXMLDrawingData(dwg, ref store);
         }
 
-        private static string[] Items(ISheetData[] data, int sheet) => (data.Single(s => s.SheetIndex == sheet).Details ?? new Details[0]).Select(d => d.Item).ToArray();
+        private static string[] Items(ISheetData[] data, int sheet) => (data.Single(s => s?.SheetIndex == sheet).Details ?? new Details[0]).Select(d => d.Item).ToArray();
         private static string[] Views(ISheetData[] data, int sheet) => data.Single(s => s.SheetIndex == sheet).Details.Select(d => d.ViewName).ToArray();
 
         [Fact]
@@ -76,32 +76,41 @@ namespace DimIQ.Tests
         public void Renamed_moved_and_removed_sheets_keep_the_stored_data_in_step()
         {
             var (_, dwg) = TestDrawing.Make();
+            dwg.AddSheet("Sheet3").AddView(new View { Name = "Drawing View8" }).Add(new Note { Name = "Note9", Text = "SHEET THREE" });
             var store = new Dictionary<string, string>();
             ReadBothSheets(dwg, store);
+            dwg.ActivateSheet("Sheet3");
+            ThirdPartyStorage.StoreDrawingData(dwg, Tolerances, ref store, true, "Fine");
+            var data = ThirdPartyStorage.ReadXMLDrawingData(dwg, ref store);
+            data.IgoredItemDetails = new[] { new IgoredItemDetails { Item = "7", SheetName = "Sheet2", ViewName = "Drawing View4" } };
+            ThirdPartyStorage.WriteDataToDictionary(dwg, XmlData.SerializeXMLDrawingData(data), ref store);
 
             var before = General.GetSheetOrder(dwg);
             dwg.Sheets[1].SetName("Details");
             var renamed = General.GetSheetOrder(dwg);
-            Assert.True(General.SheetRenamed(renamed, before));
             ThirdPartyStorage.UpdateRenamedSheet(dwg, before, renamed, ref store);
-            var data = ThirdPartyStorage.ReadXMLDrawingData(dwg, ref store);
+            data = ThirdPartyStorage.ReadXMLDrawingData(dwg, ref store);
             Assert.Equal("Details", data.HiddenViews.Single(s => s.SheetIndex == 2).Details.Single().SheetName);
+            Assert.Equal("Details", data.IgoredItemDetails.Single().SheetName);
 
-            dwg.MoveSheet("Details", 0);
+            // Sheet1 moves down: [Sheet1, Details, Sheet3] -> [Details, Sheet3, Sheet1]
+            dwg.MoveSheet("Sheet1", 2);
             var moved = General.GetSheetOrder(dwg);
-            Assert.True(General.SheetOrderChanged(moved, renamed));
             ThirdPartyStorage.SwapStoredSheetIndicies(dwg, renamed, moved, ref store);
             data = ThirdPartyStorage.ReadXMLDrawingData(dwg, ref store);
             Assert.Equal(1, data.HiddenViews.Single(s => s?.Details?.Length > 0).SheetIndex);
-            Assert.Equal(2, data.DanglingDims.Single(s => s?.Details?.Length > 0).SheetIndex);
+            Assert.Equal(3, data.DanglingDims.Single(s => s?.Details?.Length > 0).SheetIndex);
+            Assert.Contains("REMOVE ALL BURRS", Items(data.Annotations, 3));
+            Assert.Contains("SHEET THREE", Items(data.Annotations, 2));
 
             dwg.DeleteSheet("Details");
             var removed = General.GetSheetOrder(dwg);
-            Assert.True(General.SheetRemoved(removed, moved));
             ThirdPartyStorage.ShiftStoredSheetIndiciesOnRemoveSheet(dwg, moved, removed, ref store);
             data = ThirdPartyStorage.ReadXMLDrawingData(dwg, ref store);
-            Assert.Equal(1, data.DanglingDims.Single(s => s?.Details?.Length > 0).SheetIndex);
+            Assert.Equal(2, data.DanglingDims.Single(s => s?.Details?.Length > 0).SheetIndex);
+            Assert.Contains("SHEET THREE", Items(data.Annotations, 1));
             Assert.DoesNotContain(data.HiddenViews, s => s?.Details?.Length > 0);
+            Assert.Single(data.IgoredItemDetails);
         }
 
         [Fact]

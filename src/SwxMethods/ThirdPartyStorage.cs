@@ -541,10 +541,10 @@ namespace DimIQ.SwxMethods
         }
 
         /// <summary>
-        /// Moves the stored records of one repositioned sheet and shifts the sheets it passed over.
+        /// Gives each sheet's stored records the position that sheet has in the new order.
         /// SheetIndex values are one-based, while list positions are zero-based. Example: prev
-        /// [A,B,C] and new [C,A,B] give first 1, last 3 and moved sheet C at old index 3. So C's
-        /// records go 3→1, A's 1→2 and B's 2→3.
+        /// [A,B,C] and new [C,A,B] send C's records 3→1, A's 1→2 and B's 2→3. Ignored items and
+        /// inspection balloons are passed over.
         /// </summary>
         public static void SwapStoredSheetIndicies(ModelDoc2 swDwg, List<string> prevSheetOrder, List<string> newSheetOrder, ref Dictionary<string, string> _xmlDrawingData)
         {
@@ -553,38 +553,11 @@ namespace DimIQ.SwxMethods
                 DrawingData drawingData = ReadXMLDrawingData(swDwg, ref _xmlDrawingData); // Read xml sheet data of the drawing to update
                 if (drawingData == null) return;
 
-                // Determine the range of sheets whose position changed
-                int firstIndexOfNewSheetOrder = prevSheetOrder.Select((value, index) => new { value, index })
-                                               .FirstOrDefault(x => newSheetOrder[x.index] != x.value)?.index ?? -1;
-
-                int lastIndexOfNewSheetOrder = prevSheetOrder.Select((value, index) => new { value, index })
-                                               .Where(x => newSheetOrder[x.index] != x.value)
-                                               .Select(x => x.index)
-                                               .DefaultIfEmpty(-1) // Handle case with no mismatch
-                                               .Max();
-
-                // Converts the zero-based list positions to the one-based SheetIndex values stored
-                // in the records.
-                firstIndexOfNewSheetOrder++; lastIndexOfNewSheetOrder++;
-
-                string movedSheetName = newSheetOrder[firstIndexOfNewSheetOrder - 1];
-                int prevIndexOfMovedSheet = prevSheetOrder.IndexOf(movedSheetName) + 1;
-
                 void updateDetail<T>(Array array, int i, ISheetData sheetData, IDetails item)
                 {
-                    // 99 parks the moved sheet's records so the range shift below skips them; the
-                    // second pass sets them to their new position.
-                    if (sheetData.SheetIndex == prevIndexOfMovedSheet) sheetData.SheetIndex = 99;
-                    else if (sheetData.SheetIndex >= firstIndexOfNewSheetOrder && sheetData.SheetIndex <= lastIndexOfNewSheetOrder) sheetData.SheetIndex++;
-                    else if (sheetData.SheetIndex < firstIndexOfNewSheetOrder) sheetData.SheetIndex--;
+                    if (sheetData != null) sheetData.SheetIndex = newSheetOrder.IndexOf(prevSheetOrder[sheetData.SheetIndex - 1]) + 1;
                 }
                 ProcessSheetData(drawingData, updateDetail<SheetData>);
-
-                void resolveMovedSheetIndex<T>(Array array, int i, ISheetData sheetData, IDetails item)
-                {
-                    if (sheetData.SheetIndex == 99) sheetData.SheetIndex = firstIndexOfNewSheetOrder;
-                }
-                ProcessSheetData(drawingData, resolveMovedSheetIndex<SheetData>);
 
                 string drawingDataString = XmlData.SerializeXMLDrawingData(drawingData); // Convert data to xml string to store
                 WriteDataToDictionary(swDwg, drawingDataString, ref _xmlDrawingData);
@@ -614,7 +587,9 @@ namespace DimIQ.SwxMethods
             void removeDataForSheet<T>(Array array, int i, ISheetData sheetData, IDetails item)
             {
                 // Nulling the slot drops this sheet's record but keeps the array length;
-                // ProcessSheetData skips such null slots on later passes.
+                // ProcessSheetData skips such null slots on later passes. Ignored items and
+                // inspection balloons are passed over.
+                if (sheetData == null) return;
                 if (sheetData.SheetIndex == removedSheetIndex) array.SetValue(null, i);
                 else if (sheetData.SheetIndex > removedSheetIndex) sheetData.SheetIndex--;
             };
