@@ -102,7 +102,7 @@ namespace DimIQ
 
         /// <summary>
         /// Sets DocClosing, then pumps messages until sheet reads and sheet-order checks finish.
-        /// Only after that are the XML data and handlers removed.
+        /// Only after that are the XML data, the task-pane view model and the handlers removed.
         /// </summary>
         private int OnDestroy(int DestroyType)
         {
@@ -114,6 +114,7 @@ namespace DimIQ
             } while (_swAddin.ReadingSheetData || _swAddin.CheckingSheetOrder);
 
             ThirdPartyStorage.RemoveXMLDataFromDictionary(_swDwg, ref _xmlDrawingData);
+            OnPreCloseDoc(_swDwg.GetTitle());
             DetachEventHandlers();
 
             return 0;

@@ -287,9 +287,10 @@ namespace DimIQ
 
         public bool DisconnectFromSW()
         {
-            // Commands and events are removed while iCmdMgr and iSwApp are still valid, because
-            // the release calls below invalidate them.
+            // Commands, the task pane and events are removed while iCmdMgr and iSwApp are still
+            // valid, because the release calls below invalidate them.
             RemoveCommandMgr();
+            RemoveTaskPane(false);
             DetachEventHandlers();
 
             System.Runtime.InteropServices.Marshal.ReleaseComObject(iCmdMgr);

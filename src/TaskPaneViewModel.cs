@@ -20,9 +20,6 @@ namespace DimIQ
     {
         private const string DEFAULT_BUTTON_TEXT = "Check Drawing";
 
-        /// <summary>Checks run today without a licence, by every drawing's task pane.</summary>
-        private static int _checksToday;
-
         private readonly SwAddin _swAddin;
         private readonly ModelDoc2 _swDwg;
         private ObservableCollection<CheckIssueModel> _checkResults = new ObservableCollection<CheckIssueModel>();
@@ -41,7 +38,7 @@ namespace DimIQ
             FullCheckCommand = new ViewModelCommand(ExecuteFullCheck);
             AddInspBalloonsCommand = new ViewModelCommand(_ => RunInspBalloons(updatePosOnly: false));
             UpdateInspBalloonsCommand = new ViewModelCommand(_ => RunInspBalloons(updatePosOnly: true));
-            RemoveInspBalloonsCommand = new ViewModelCommand(_ => InspectionBalloons.RemoveAllBalloons(_swAddin, _swDwg));
+            RemoveInspBalloonsCommand = new ViewModelCommand(_ => { if (SwxMethods.General.ActiveDocIsDwg(_swDwg)) InspectionBalloons.RemoveAllBalloons(_swAddin, _swDwg); });
             ToggleInspLayerCommand = new ViewModelCommand(_ => InspectionBalloons.ToggleLayerVisibility(_swDwg));
 
             UpdateLicense(swAddin.DimIqLicenseInfo);
@@ -140,9 +137,10 @@ namespace DimIQ
             RunCheck(false);
         }
 
-        /// <summary>Reads every sheet again, then checks the drawing.</summary>
+        /// <summary>Reads every sheet again, then checks the drawing; a part or an assembly has nothing to read.</summary>
         private void ExecuteFullCheck(object obj)
         {
+            if (!SwxMethods.General.ActiveDocIsDwg(_swDwg)) return;
             var drawingData = SwxMethods.ThirdPartyStorage.ReadXMLDrawingData(_swDwg, ref _swAddin._xmlDrawingData);
             var allSheets = Enumerable.Range(1, ((DrawingDoc)_swDwg).GetSheetCount()).ToList();
             CheckMethods.ActivateAndCheckSheets(_swDwg, _swAddin, allSheets, _swAddin.Tolerances, ref drawingData,
@@ -165,22 +163,24 @@ namespace DimIQ
             }
         }
 
-        /// <summary>Counts a check of the day; false once the cloud's manual check limit is reached.</summary>
+        /// <summary>Counts a check of the day in the user settings, so the count holds across starts; false once the cloud's manual check limit is reached.</summary>
         private bool CountCheckWithinDailyLimit()
         {
+            var settings = Properties.Settings.Default;
             if (!HelperMethods.IsSameUsageDate())
             {
-                _checksToday = 0;
-                Properties.Settings.Default.UsageDate = DateTime.Today.ToString();
-                Properties.Settings.Default.Save();
+                settings.ChecksToday = 0;
+                settings.UsageDate = DateTime.Today.ToString();
             }
-            if (_checksToday >= _swAddin.AppSettingsFromCloud.manualCheckLimit) return false;
-            _checksToday++;
+            if (settings.ChecksToday >= _swAddin.AppSettingsFromCloud.manualCheckLimit) return false;
+            settings.ChecksToday++;
+            settings.Save();
             return true;
         }
 
         private void RunInspBalloons(bool updatePosOnly)
         {
+            if (!SwxMethods.General.ActiveDocIsDwg(_swDwg)) return;
             if (!ValidLicense)
             {
                 HelperMethods.ShowToast("Dim IQ Premium", StandardMessages.InspBalloonLimit, NotificationType.Information,

@@ -141,7 +141,8 @@ namespace DimIQ.Models
                 }
 
                 var iggnoredItems = xmlData.IgoredItemDetails.ToList();
-                var json = iggnoredItems.FirstOrDefault(x => x.ToString() == this.IssueText && x.IssueType == this._issueType.ToString());
+                // A skipped letter's IssueText is its letter alone, while its ignored item keeps the view and sheet of the item after the gap.
+                var json = iggnoredItems.FirstOrDefault(x => (x.ToString() == this.IssueText || x.Item == this.IssueText) && x.IssueType == this._issueType.ToString());
 
                 if (isIgnored && json == null)
                 {

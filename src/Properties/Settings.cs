@@ -15,5 +15,14 @@ namespace DimIQ.Properties
             get => (string)this[nameof(UsageDate)];
             set => this[nameof(UsageDate)] = value;
         }
+
+        /// <summary>Drawing checks run without a licence on the UsageDate day.</summary>
+        [UserScopedSetting]
+        [DefaultSettingValue("0")]
+        public int ChecksToday
+        {
+            get => (int)this[nameof(ChecksToday)];
+            set => this[nameof(ChecksToday)] = value;
+        }
     }
 }
