@@ -121,17 +121,6 @@ namespace DimIQ
             catch (Exception ex) { }
         }
 
-        public static void SetRegValue(string regKey, bool regValue)
-        {
-            try
-            {
-                RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64)
-                   .CreateSubKey(SETTINGS_KEY_PATH)
-                   .SetValue(regKey, Convert.ToInt16(regValue), RegistryValueKind.DWord);
-            }
-            catch (Exception ex) { }
-        }
-        
         public static void WriteTols(IEnumerable<ToleranceModel> tolerances)
         {
             using (RegistryKey root = Registry.CurrentUser.CreateSubKey(TOLERANCE_KEY_PATH, writable: true))

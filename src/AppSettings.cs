@@ -215,6 +215,16 @@ namespace DimIQ {
             }
         }
 
+        public static void SetRegValue(string regKey, bool regValue) {
+            try {
+                RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64)
+                   .CreateSubKey(SETTINGS_KEY_PATH)
+                   .SetValue(regKey, Convert.ToInt16(regValue), RegistryValueKind.DWord);
+            }
+            catch (Exception) {
+            }
+        }
+
         /// <summary>
         /// Rows are named Row0, Row1, ... in enumeration order. Higher-numbered rows already in the
         /// key are left as they are. Errors here are not caught.
@@ -409,8 +419,8 @@ namespace DimIQ {
                 AddExtension = true
             };
 
-            choofdlog.ShowDialog();
-            if (choofdlog.FileName == "" || choofdlog.FileName == null) return "";
+            // Cancelling keeps the preset FileName, so the dialog's result decides.
+            if (choofdlog.ShowDialog() != true || choofdlog.FileName == "" || choofdlog.FileName == null) return "";
 
             // The file is deleted so the first section gets the header and the file starts with a
             // fresh UTF-16 byte-order mark.

@@ -88,19 +88,19 @@ namespace DimIQ
         public bool InspDimsOnly
         {
             get => AppSettings.GetRegValueBool(AppSettings.INSPECTION_ONLY, true);
-            set { AppSettings.SetRegValue(AppSettings.INSPECTION_ONLY, Convert.ToInt32(value)); OnPropertyChanged(nameof(InspDimsOnly)); }
+            set { AppSettings.SetRegValue(AppSettings.INSPECTION_ONLY, value); OnPropertyChanged(nameof(InspDimsOnly)); }
         }
 
         public bool InspOmitBasic
         {
             get => AppSettings.GetRegValueBool(AppSettings.OMIT_BASIC, true);
-            set { AppSettings.SetRegValue(AppSettings.OMIT_BASIC, Convert.ToInt32(value)); OnPropertyChanged(nameof(InspOmitBasic)); }
+            set { AppSettings.SetRegValue(AppSettings.OMIT_BASIC, value); OnPropertyChanged(nameof(InspOmitBasic)); }
         }
 
         public bool InspOmitRef
         {
             get => AppSettings.GetRegValueBool(AppSettings.OMIT_REF, true);
-            set { AppSettings.SetRegValue(AppSettings.OMIT_REF, Convert.ToInt32(value)); OnPropertyChanged(nameof(InspOmitRef)); }
+            set { AppSettings.SetRegValue(AppSettings.OMIT_REF, value); OnPropertyChanged(nameof(InspOmitRef)); }
         }
 
         /// <summary>When set, the next add renumbers every inspection balloon from 1.</summary>

@@ -3,6 +3,7 @@ using System.Linq;
 using DimIQ.Models;
 using DimIQ.SwxMethods;
 using SolidWorks.Interop.sldworks;
+using SolidWorks.Interop.swconst;
 using Xunit;
 
 namespace DimIQ.Tests
@@ -70,6 +71,30 @@ namespace DimIQ.Tests
             Assert.Equal(new[] { 2 }, data.DanglingDims.Select(s => s.SheetIndex));
             Assert.Equal(new[] { 2 }, data.HiddenViews.Select(s => s.SheetIndex));
             Assert.Equal(new[] { 1, 2 }, data.DimOverrides.Select(s => s.SheetIndex));
+        }
+
+        [Fact]
+        public void A_split_balloon_showing_the_quantity_below_is_recorded_by_its_item_number()
+        {
+            var (_, dwg) = TestDrawing.Make();
+            dwg.Sheets[0].AddView(new View { Name = "Drawing View9" }).Add(new Note { Name = "Balloon3", BomBalloon = true, BomUpperText = "3", BomLowerText = "2",
+                BomLowerStyle = (int)swDetailingNoteTextContent_e.swDetailingNoteTextQuantity });
+            var data = ReadBothSheets(dwg, new Dictionary<string, string>());
+
+            Assert.Equal(new[] { "1", "X", "3" }, Items(data.Balloons, 1));
+        }
+
+        [Fact]
+        public void Only_the_tight_values_of_a_gtol_pass_the_tolerance_threshold()
+        {
+            var (_, dwg) = TestDrawing.Make();
+            var gtol = new Gtol { Name = "Gtol2" };
+            gtol.Frames.Add(new[] { "", "0.01", "A", "", "", "" });
+            gtol.Frames.Add(new[] { "", "2", "", "", "", "" });
+            dwg.Sheets[0].AddView(new View { Name = "Drawing View9" }).Add(gtol);
+            var data = ReadBothSheets(dwg, new Dictionary<string, string>());
+
+            Assert.Equal(new[] { "10 mm±0.02", "0.05", "0.01" }, Items(data.TolThresholdDims, 1));
         }
 
         [Fact]

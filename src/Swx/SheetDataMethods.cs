@@ -228,10 +228,10 @@ namespace DimIQ.Swx
 
                                 bool hasBomOverrides = false;
                                 swDetailingNoteTextContent_e bltContent = (swDetailingNoteTextContent_e)swNote.GetBomBalloonTextStyle(true);
-                                // When the lower text shows quantity, the quantity text is
-                                // recorded in place of the item number, and the upper text is not
-                                // checked for overrides.
-                                if (swNote.GetBomBalloonTextStyle(false) == (int)swDetailingNoteTextContent_e.swDetailingNoteTextQuantity)
+                                // When the lower text shows the item number, the lower text is
+                                // recorded as the item number, and the upper text is not checked
+                                // for overrides.
+                                if (swNote.GetBomBalloonTextStyle(false) == (int)swDetailingNoteTextContent_e.swDetailingNoteTextItemNumber)
                                 {
                                     bomNoteNumber = bomQtyText;
                                 }
@@ -738,7 +738,6 @@ namespace DimIQ.Swx
                         {
                             Annotation swAnn = swGTol.GetAnnotation();
 
-                            bool outOfTolerance = false;
                             // Frames are numbered from 1, so the loop runs from 1 through
                             // GetFrameCount.
                             for (short i = 1; i < swGTol.GetFrameCount() + 1; i++)
@@ -751,6 +750,7 @@ namespace DimIQ.Swx
 
                                     if (isNum)
                                     {
+                                        bool outOfTolerance = false;
                                         // The size tested is MaxSize of the first entry from
                                         // ReadTols, and the frame value is halved. A frame value
                                         // of 0.1 is tested as 0.05 against that size.
