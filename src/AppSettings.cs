@@ -216,13 +216,7 @@ namespace DimIQ {
         }
 
         public static void SetRegValue(string regKey, bool regValue) {
-            try {
-                RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64)
-                   .CreateSubKey(SETTINGS_KEY_PATH)
-                   .SetValue(regKey, Convert.ToInt16(regValue), RegistryValueKind.DWord);
-            }
-            catch (Exception) {
-            }
+            SetRegValue(regKey, Convert.ToInt32(regValue));
         }
 
         /// <summary>
