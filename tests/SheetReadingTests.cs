@@ -113,6 +113,7 @@ namespace DimIQ.Tests
             var before = General.GetSheetOrder(dwg);
             dwg.Sheets[1].SetName("Details");
             var renamed = General.GetSheetOrder(dwg);
+            Assert.True(General.SheetRenamed(renamed, before));
             ThirdPartyStorage.UpdateRenamedSheet(dwg, before, renamed, ref store);
             data = ThirdPartyStorage.ReadXMLDrawingData(dwg, ref store);
             Assert.Equal("Details", data.HiddenViews.Single(s => s.SheetIndex == 2).Details.Single().SheetName);
@@ -121,6 +122,7 @@ namespace DimIQ.Tests
             // Sheet1 moves down: [Sheet1, Details, Sheet3] -> [Details, Sheet3, Sheet1]
             dwg.MoveSheet("Sheet1", 2);
             var moved = General.GetSheetOrder(dwg);
+            Assert.True(General.SheetOrderChanged(moved, renamed));
             ThirdPartyStorage.SwapStoredSheetIndicies(dwg, renamed, moved, ref store);
             data = ThirdPartyStorage.ReadXMLDrawingData(dwg, ref store);
             Assert.Equal(1, data.HiddenViews.Single(s => s?.Details?.Length > 0).SheetIndex);
@@ -130,6 +132,7 @@ namespace DimIQ.Tests
 
             dwg.DeleteSheet("Details");
             var removed = General.GetSheetOrder(dwg);
+            Assert.True(General.SheetRemoved(removed, moved));
             ThirdPartyStorage.ShiftStoredSheetIndiciesOnRemoveSheet(dwg, moved, removed, ref store);
             data = ThirdPartyStorage.ReadXMLDrawingData(dwg, ref store);
             Assert.Equal(2, data.DanglingDims.Single(s => s?.Details?.Length > 0).SheetIndex);
