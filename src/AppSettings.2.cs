@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Log = System.Diagnostics.Trace;
 
@@ -63,11 +64,12 @@ namespace DimIQ
             try
             {
                 RegistryKey hkcu = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
-                hkcu = hkcu.OpenSubKey(keyPath);
-
-                if (hkcu != null && hkcu.GetValue(regKey) != null)
+                using (hkcu = hkcu.OpenSubKey(keyPath))
                 {
-                    output = hkcu?.GetValue(regKey).ToString();
+                    if (hkcu != null && hkcu.GetValue(regKey) != null)
+                    {
+                        output = hkcu?.GetValue(regKey).ToString();
+                    }
                 }
             }
             catch (Exception ex) { }
@@ -83,20 +85,21 @@ namespace DimIQ
             try
             {
                 RegistryKey hkcu = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
-                hkcu = hkcu.OpenSubKey(SETTINGS_KEY_PATH);
-
-                if (hkcu != null)
+                using (hkcu = hkcu.OpenSubKey(SETTINGS_KEY_PATH))
                 {
-                    if (hkcu.GetValue(regKey) != null)
-                        output = Convert.ToBoolean(hkcu.GetValue(regKey));
-                    else
+                    if (hkcu != null)
                     {
-                        // A missing value defaults to true unless defaultFalse is set, and that
-                        // default is written back so later reads find a stored value. If the
-                        // Settings key itself is absent, the result is false and nothing is
-                        // written.
-                        output = !defaultFalse;
-                        SetRegValue(regKey, output);
+                        if (hkcu.GetValue(regKey) != null)
+                            output = Convert.ToBoolean(hkcu.GetValue(regKey));
+                        else
+                        {
+                            // A missing value defaults to true unless defaultFalse is set, and that
+                            // default is written back so later reads find a stored value. If the
+                            // Settings key itself is absent, the result is false and nothing is
+                            // written.
+                            output = !defaultFalse;
+                            SetRegValue(regKey, output);
+                        }
                     }
                 }
             }
@@ -114,15 +117,17 @@ namespace DimIQ
 
             try
             {
-                RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64)
-                   .CreateSubKey(keyPath)
-                   .SetValue(regKey, regValue, RegistryValueKind.String);
+                using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64)
+                   .CreateSubKey(keyPath))
+                    key.SetValue(regKey, regValue, RegistryValueKind.String);
             }
             catch (Exception ex) { }
         }
 
         public static void WriteTols(IEnumerable<ToleranceModel> tolerances)
         {
+            // The stored rows are replaced, so none from a longer table stays behind.
+            Registry.CurrentUser.DeleteSubKeyTree(TOLERANCE_KEY_PATH, throwOnMissingSubKey: false);
             using (RegistryKey root = Registry.CurrentUser.CreateSubKey(TOLERANCE_KEY_PATH, writable: true))
             {
                 int index = 0;
@@ -163,7 +168,8 @@ namespace DimIQ
                 {
                     if (root != null)
                     {
-                        foreach (var rowName in root.GetSubKeyNames())
+                        // RowN by its number, so Row10 follows Row9 and not Row1.
+                        foreach (var rowName in root.GetSubKeyNames().OrderBy(n => n.Length).ThenBy(n => n))
                         {
                             using (RegistryKey row = root.OpenSubKey(rowName))
                             {
@@ -232,8 +238,8 @@ namespace DimIQ
 
                 var sb = new StringBuilder();
 
-                // The header goes only into a new file. The second call from ExportSettings
-                // appends the Tolerances section to the same file after a blank line.
+                // The header goes only into a new file. The later calls from ExportSettings
+                // append the Tolerances section and its rows to the same file after a blank line.
                 if (!fileExists)
                 {
                     sb.AppendLine("Windows Registry Editor Version 5.00");
@@ -343,13 +349,22 @@ namespace DimIQ
             if (accepted != true || dlg.FileName == "" || dlg.FileName == null)
                 return "";
 
+            // A file chosen to be overwritten is replaced, so the first section writes the header.
+            if (File.Exists(dlg.FileName))
+                File.Delete(dlg.FileName);
+
             // standard settings apply to all purchases
             ExportSettingsToRegFile(SETTINGS_KEY_PATH, dlg.FileName);
 
-            // Only the values stored directly on the Tolerances key are exported, and only for a
+            // The Tolerances key and its rows, which are subkeys of it, are exported only for a
             // valid license.
             if(validLicense)
+            {
                 ExportSettingsToRegFile(TOLERANCE_KEY_PATH, dlg.FileName);          
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(TOLERANCE_KEY_PATH))
+                    foreach (string rowName in key.GetSubKeyNames())
+                        ExportSettingsToRegFile($@"{TOLERANCE_KEY_PATH}\{rowName}", dlg.FileName);
+            }
 
             return Path.GetDirectoryName(dlg.FileName);
         }

@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Reflection;
 using System.Security.Cryptography;
@@ -111,10 +112,10 @@ namespace DimIQ {
 
             try {
                 RegistryKey registryKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
-                registryKey = registryKey.OpenSubKey(path);
-                if (registryKey != null && registryKey.GetValue(regKey) != null) {
-                    regValue = registryKey?.GetValue(regKey).ToString();
-                }
+                using (registryKey = registryKey.OpenSubKey(path))
+                    if (registryKey != null && registryKey.GetValue(regKey) != null) {
+                        regValue = registryKey?.GetValue(regKey).ToString();
+                    }
             } catch (Exception) {
             }
             return regValue;
@@ -132,19 +133,22 @@ namespace DimIQ {
 
             try {
                 RegistryKey registryKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
-                registryKey = registryKey.OpenSubKey(path);
-                if (registryKey != null) {
-                    if (registryKey.GetValue(regKey) != null) {   
-                        // A DWord comes back as an int, so any non-zero value is true. A string
-                        // must be "True" or "False", otherwise the exception is swallowed and the
-                        // result is false.
-                        regValue = Convert.ToBoolean(registryKey.GetValue(regKey));
-                    } else if (regKey != ADMIN_LOCK && regKey != STORE_CHECK_RESULTS) {
-                        //if the regKey does not exist, set it to the default value
-                        regValue = !defaultFalse; //flip the default value to true
-                        SetRegValue(regKey, Convert.ToInt32(regValue)); //set the default value in the registry
+                using (registryKey = registryKey.OpenSubKey(path))
+                    if (registryKey != null) {
+                        if (registryKey.GetValue(regKey) != null) {   
+                            // A DWord comes back as an int, so any non-zero value is true. A string
+                            // must be "True" or "False", otherwise the exception is swallowed and the
+                            // result is false.
+                            regValue = Convert.ToBoolean(registryKey.GetValue(regKey));
+                        } else if (regKey != ADMIN_LOCK && regKey != STORE_CHECK_RESULTS) {
+                            //if the regKey does not exist, set it to the default value
+                            regValue = !defaultFalse; //flip the default value to true
+                            // The default goes into the key it was read from: a DWord in Settings,
+                            // "True" or "False" in the app key.
+                            if (settings) SetRegValue(regKey, Convert.ToInt32(regValue)); //set the default value in the registry
+                            else SetRegValue(regKey, regValue.ToString(), false);
+                        }
                     }
-                }
             } catch (Exception) {
             }
             return regValue;
@@ -160,14 +164,14 @@ namespace DimIQ {
 
             try {
                 RegistryKey registryKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
-                registryKey = registryKey.OpenSubKey(SETTINGS_KEY_PATH);
-                if (registryKey != null) {
+                using (registryKey = registryKey.OpenSubKey(SETTINGS_KEY_PATH))
+                    if (registryKey != null) {
 
-                    if (registryKey.GetValue(regKey) != null)
-                        regValue = Convert.ToInt32(registryKey.GetValue(regKey));
-                    else //value not found in registry, write it
-                        SetRegValue(regKey, regValue);
-                }
+                        if (registryKey.GetValue(regKey) != null)
+                            regValue = Convert.ToInt32(registryKey.GetValue(regKey));
+                        else //value not found in registry, write it
+                            SetRegValue(regKey, regValue);
+                    }
             } catch (Exception) {
             }
             return regValue;
@@ -175,13 +179,9 @@ namespace DimIQ {
 
         public static CriticalityLevel_e GetCritFromRegistry(string appSetting) {
             // An undefined number passes through GetRegValueInt unchanged and is mapped to Medium
-            // below.
-            int i =  GetRegValueInt(appSetting + SEVERITY_SUFFIX,(int)CriticalityLevel_e.Medium);
-            //need to write a default value to the regsitry
-            if (appSetting == SPELL_CHECK || appSetting == TOL_CHECK) {
-                i = (int)CriticalityLevel_e.None;
-                SetRegValue(appSetting + SEVERITY_SUFFIX, i);
-            }
+            // below. A missing severity is written with its default: None for the spelling and
+            // tolerance checks, Medium for the rest.
+            int i =  GetRegValueInt(appSetting + SEVERITY_SUFFIX, appSetting == SPELL_CHECK || appSetting == TOL_CHECK ? (int)CriticalityLevel_e.None : (int)CriticalityLevel_e.Medium);
 
             if (!Enum.IsDefined(typeof(CriticalityLevel_e), i)) return CriticalityLevel_e.Medium; //default value if not defined
             return (CriticalityLevel_e)i;
@@ -196,8 +196,8 @@ namespace DimIQ {
 
             try {
                 RegistryKey registryKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
-                registryKey = registryKey.CreateSubKey(path); 
-                registryKey.SetValue(regKey, regValue, RegistryValueKind.String);
+                using (registryKey = registryKey.CreateSubKey(path))
+                    registryKey.SetValue(regKey, regValue, RegistryValueKind.String);
             }
             catch (Exception) {
             }
@@ -206,10 +206,10 @@ namespace DimIQ {
         public static void SetRegValue(string regKey, int regValue) {
             try {
                 RegistryKey registryKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
-                registryKey = registryKey.CreateSubKey(SETTINGS_KEY_PATH);
-                // Convert.ToInt16 throws for values outside -32768..32767. The exception is
-                // swallowed, so nothing is written for those values.
-                registryKey.SetValue(regKey, Convert.ToInt16(regValue), RegistryValueKind.DWord);
+                using (registryKey = registryKey.CreateSubKey(SETTINGS_KEY_PATH))
+                    // Convert.ToInt16 throws for values outside -32768..32767. The exception is
+                    // swallowed, so nothing is written for those values.
+                    registryKey.SetValue(regKey, Convert.ToInt16(regValue), RegistryValueKind.DWord);
             }
             catch (Exception) {
             }
@@ -220,10 +220,11 @@ namespace DimIQ {
         }
 
         /// <summary>
-        /// Rows are named Row0, Row1, ... in enumeration order. Higher-numbered rows already in the
-        /// key are left as they are. Errors here are not caught.
+        /// Rows are named Row0, Row1, ... in enumeration order. The stored rows are replaced, so
+        /// none from a longer table stays behind. Errors here are not caught.
         /// </summary>
         public static void WriteTols(IEnumerable<ToleranceModel> tolerances) {
+            Registry.CurrentUser.DeleteSubKeyTree(TOLERANCE_KEY_PATH, false);
             using (RegistryKey root = Registry.CurrentUser.CreateSubKey(TOLERANCE_KEY_PATH, true)) {
                 int rowIndex = 0;
 
@@ -254,7 +255,8 @@ namespace DimIQ {
             } else if (activePurch) {
                 using (var root = Registry.CurrentUser.OpenSubKey(TOLERANCE_KEY_PATH)) {
                     if (root != null) {
-                        foreach (var rowName in root.GetSubKeyNames()) {
+                        // RowN by its number, so Row10 follows Row9 and not Row1.
+                        foreach (var rowName in root.GetSubKeyNames().OrderBy(n => n.Length).ThenBy(n => n)) {
                             using (var row = root.OpenSubKey(rowName)) {
                                 if (row == null) continue;
 
@@ -300,7 +302,8 @@ namespace DimIQ {
 
         private static void ExportSettingsToRegFile(string registryPath, string regFilePath) {
             // The first call on a new file writes the .reg header. Later calls append a blank line
-            // and another key section, which is how the tolerance key joins the settings export.
+            // and another key section, which is how the tolerance key and its rows join the
+            // settings export.
             bool fileWithKeysExists = File.Exists(regFilePath);
 
             using (RegistryKey srcKey = Registry.CurrentUser.OpenSubKey(registryPath)) {
@@ -329,14 +332,14 @@ namespace DimIQ {
                 }
                 // Admin is read from the app key, not Settings. When it is missing this reads as
                 // true, because defaultFalse is false. In that case the export adds SetConfig=1
-                // and MaxIgnore=0 after the key's own values.
-                if (GetRegValueBool(ADMIN_KEY, false, false)) {
+                // and MaxIgnore=0 after the Settings key's own values.
+                if (registryPath == SETTINGS_KEY_PATH && GetRegValueBool(ADMIN_KEY, false, false)) {
                     regContent.AppendLine(FormatRegValue(ADMIN_LOCK, 1, RegistryValueKind.DWord));
                     regContent.AppendLine(FormatRegValue(MAX_IGNORE_LVL, 0, RegistryValueKind.DWord));
                 }
                 // As with Admin, a missing ExportCheckResults reads as true here, so
                 // StoreCheckResults=1 is added.
-                if (GetRegValueBool(EXPORT_CHECK_RESULTS, false, false)) {
+                if (registryPath == SETTINGS_KEY_PATH && GetRegValueBool(EXPORT_CHECK_RESULTS, false, false)) {
                     regContent.AppendLine(FormatRegValue(STORE_CHECK_RESULTS, 1, RegistryValueKind.DWord));                
                 }
 
@@ -396,7 +399,7 @@ namespace DimIQ {
             try {
                 // reg.exe runs in a separate process that is not awaited. A true result means it
                 // was started, not that the import succeeded.
-                Process.Start("reg.exe", $"import \"{choofdlog.FileName}\"");
+                Process.Start("reg.exe", $"import \"{choofdlog.FileName}\"")?.Dispose();
             } catch (Exception) {
                 throw;
             }
@@ -420,8 +423,13 @@ namespace DimIQ {
             // fresh UTF-16 byte-order mark.
             if (File.Exists(choofdlog.FileName)) File.Delete(choofdlog.FileName);
             ExportSettingsToRegFile(SETTINGS_KEY_PATH, choofdlog.FileName);
-            // The tolerance section is appended to the same file, after the settings section.
-            if (validLicense) ExportSettingsToRegFile(TOLERANCE_KEY_PATH, choofdlog.FileName); //apply only if license is valid//[33412-4851]//[33412-4851]
+            // The tolerance section is appended to the same file, after the settings section, and
+            // each row, a subkey of it, after that.
+            if (validLicense) {
+                ExportSettingsToRegFile(TOLERANCE_KEY_PATH, choofdlog.FileName); //apply only if license is valid//[33412-4851]//[33412-4851]
+                using (RegistryKey tolKey = Registry.CurrentUser.OpenSubKey(TOLERANCE_KEY_PATH))
+                    foreach (string rowName in tolKey.GetSubKeyNames()) ExportSettingsToRegFile(TOLERANCE_KEY_PATH + "\\" + rowName, choofdlog.FileName);
+            }
 
             var desiredDirectory = Path.GetDirectoryName(choofdlog.FileName);
             // Returns the folder of the exported file, or an empty string when the dialog was
@@ -454,7 +462,7 @@ namespace DimIQ {
                                 object value = registryKey.GetValue(valueName);
                                 if (value != null && int.TryParse(value.ToString(), out _))
                                 {
-                                    result[valueName] = Enum.TryParse(value.ToString(), out CriticalityLevel_e criticalityLevel)
+                                    result[valueName] = Enum.TryParse(value.ToString(), out CriticalityLevel_e criticalityLevel) && Enum.IsDefined(typeof(CriticalityLevel_e), criticalityLevel)
                                         ? criticalityLevel
                                         : CriticalityLevel_e.Medium;
                                 }

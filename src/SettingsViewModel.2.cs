@@ -1077,8 +1077,9 @@ namespace DimIQ
                 // Write the serialized data to the drawing dictionary
                 ThirdPartyStorage.WriteDataToDictionary(_swDwg, data, ref _xmlDrawingData);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                HelperMethods.ShowToast("Dim IQ Error", $"{ex.Message}{Environment.NewLine}{ex.InnerException?.Message}", NotificationType.Error);
             }
             finally
             {
@@ -1099,8 +1100,9 @@ namespace DimIQ
                 // Write the serialized data to the drawing dictionary
                 ThirdPartyStorage.WriteDataToDictionary(_swDwg, data, ref _xmlDrawingData);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                HelperMethods.ShowToast("Dim IQ Error", $"{ex.Message}{Environment.NewLine}{ex.InnerException?.Message}", NotificationType.Error);
             }
             finally
             {

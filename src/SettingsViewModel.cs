@@ -211,24 +211,24 @@ namespace DimIQ
             EnableToleranceCheck = AppSettings.GetRegValueBool("Tolerance");
 
             //Criticalities
-            _spellCheckCrit = AppSettings.GetCritFromRegistry("SpellCheck");
-            _balloonOverridesCrit = AppSettings.GetCritFromRegistry("BalloonOverrides");
-            _balloonsMissingCrit = AppSettings.GetCritFromRegistry("BalloonsMissing");
-            _bomSequenceCrit = AppSettings.GetCritFromRegistry("BomSequence");
-            _danglingDimsCrit = AppSettings.GetCritFromRegistry("DanglingDims");
-            _dimOverridesCrit = AppSettings.GetCritFromRegistry("DimOverrides");
-            _hiddenDimsCrit = AppSettings.GetCritFromRegistry("HiddenDims");
-            _datumsMissingRefCrit = AppSettings.GetCritFromRegistry("DatumsMissingRef");
-            _datumSequenceCrit = AppSettings.GetCritFromRegistry("DatumSequence");
-            _datumsOrphanedCrit = AppSettings.GetCritFromRegistry("DatumsOrphaned");
-            _datumTargetsOrphanedCrit = AppSettings.GetCritFromRegistry("DatumTargetsOrphaned");
-            _datumTargetsDanglingCrit = AppSettings.GetCritFromRegistry("DatumTargetsDangling");
-            _duplicateViewsCrit = AppSettings.GetCritFromRegistry("DuplicateViews");
-            _hiddenViewsCrit = AppSettings.GetCritFromRegistry("HiddenViews");
-            _invalidViewProjectionsCrit = AppSettings.GetCritFromRegistry("ViewProjections");
-            _viewSequenceCrit = AppSettings.GetCritFromRegistry("ViewSequence");
-            _viewScaleMismatchCrit = AppSettings.GetCritFromRegistry("ViewsMismatchScale");
-            _tolCheckCrit = AppSettings.GetCritFromRegistry("Tolerance");
+            SpellCheckCrit = AppSettings.GetCritFromRegistry("SpellCheck");
+            BalloonOverridesCrit = AppSettings.GetCritFromRegistry("BalloonOverrides");
+            BalloonsMissingCrit = AppSettings.GetCritFromRegistry("BalloonsMissing");
+            BomSequenceCrit = AppSettings.GetCritFromRegistry("BomSequence");
+            DanglingDimsCrit = AppSettings.GetCritFromRegistry("DanglingDims");
+            DimOverridesCrit = AppSettings.GetCritFromRegistry("DimOverrides");
+            HiddenDimsCrit = AppSettings.GetCritFromRegistry("HiddenDims");
+            DatumsMissingRefCrit = AppSettings.GetCritFromRegistry("DatumsMissingRef");
+            DatumSequenceCrit = AppSettings.GetCritFromRegistry("DatumSequence");
+            DatumsOrphanedCrit = AppSettings.GetCritFromRegistry("DatumsOrphaned");
+            DatumTargetsOrphanedCrit = AppSettings.GetCritFromRegistry("DatumTargetsOrphaned");
+            DatumTargetsDanglingCrit = AppSettings.GetCritFromRegistry("DatumTargetsDangling");
+            DuplicateViewsCrit = AppSettings.GetCritFromRegistry("DuplicateViews");
+            HiddenViewsCrit = AppSettings.GetCritFromRegistry("HiddenViews");
+            InvalidViewProjectionsCrit = AppSettings.GetCritFromRegistry("ViewProjections");
+            ViewSequenceCrit = AppSettings.GetCritFromRegistry("ViewSequence");
+            ViewScaleMismatchCrit = AppSettings.GetCritFromRegistry("ViewsMismatchScale");
+            TolCheckCrit = AppSettings.GetCritFromRegistry("Tolerance");
 
             _loadSettings = false;
         }
@@ -1847,6 +1847,7 @@ namespace DimIQ
             }
             catch (Exception ex)
             {
+                HelperMethods.ShowToast("Dim IQ Error", ex.Message + Environment.NewLine + ex.InnerException?.Message, NotificationType.Error);
             }
             finally
             {
@@ -1879,6 +1880,7 @@ namespace DimIQ
             }
             catch (Exception ex)
             {
+                HelperMethods.ShowToast("Dim IQ Error", ex.Message + Environment.NewLine + ex.InnerException?.Message, NotificationType.Error);
             }
             finally
             {

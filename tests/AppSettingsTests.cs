@@ -28,23 +28,25 @@ namespace DimIQ.Tests
         }
 
         [Fact]
-        public void Severity_defaults_to_medium_except_spelling_and_tolerance_which_stay_none()
+        public void Severity_defaults_to_medium_except_spelling_and_tolerance_which_default_to_none()
         {
             Registry.Settings();
             Assert.Equal(CriticalityLevel_e.Medium, AppSettings.GetCritFromRegistry("DanglingDims"));
+            Assert.Equal(CriticalityLevel_e.None, AppSettings.GetCritFromRegistry("Tolerance"));
             AppSettings.SetRegValue("DanglingDims_LVL", (int)CriticalityLevel_e.High);
             AppSettings.SetRegValue("HiddenDims_LVL", 9);
             AppSettings.SetRegValue("SpellCheck_LVL", (int)CriticalityLevel_e.High);
 
             Assert.Equal(CriticalityLevel_e.High, AppSettings.GetCritFromRegistry("DanglingDims"));
             Assert.Equal(CriticalityLevel_e.Medium, AppSettings.GetCritFromRegistry("HiddenDims"));
-            Assert.Equal(CriticalityLevel_e.None, AppSettings.GetCritFromRegistry("SpellCheck"));
+            Assert.Equal(CriticalityLevel_e.High, AppSettings.GetCritFromRegistry("SpellCheck")); // the user's choice is kept
 
             AppSettings.SetRegValue("Language", "en_US", true);
             var levels = AppSettings.GetAllSeverityLevelSettings();
             Assert.Equal(CriticalityLevel_e.High, levels["DanglingDims_LVL"]);
-            Assert.Equal(CriticalityLevel_e.None, levels["SpellCheck_LVL"]);
-            Assert.Equal(3, levels.Count);
+            Assert.Equal(CriticalityLevel_e.High, levels["SpellCheck_LVL"]);
+            Assert.Equal(CriticalityLevel_e.None, levels["Tolerance_LVL"]);
+            Assert.Equal(4, levels.Count);
         }
 
         [Fact]
@@ -54,10 +56,11 @@ namespace DimIQ.Tests
             Assert.Equal(defaults.Count, AppSettings.ReadTols(false).Count);
             Assert.Null(Microsoft.Win32.Registry.CurrentUser.OpenSubKey(AppSettings.TOLERANCE_KEY_PATH));
 
+            AppSettings.WriteTols(defaults);
             AppSettings.WriteTols(new[] { new ToleranceModel { MinSize = 1, MaxSize = 50, Fine = 0.01, Medium = 0.02, Coarse = 0.03, VeryCoarse = 0.04 } });
 
             var purchased = AppSettings.ReadTols(true);
-            Assert.Equal(0.02, purchased.Single().Medium);
+            Assert.Equal(0.02, purchased.Single().Medium); // the longer table's rows are gone
             Assert.Equal(50, purchased.Single().MaxSize);
             Assert.Equal(defaults[0].Fine, AppSettings.ReadTols(false)[0].Fine);
 
