@@ -36,19 +36,21 @@ namespace DimIQ
             {
                 var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
 
-                var regKey = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
-
-                var subKeyNames = regKey.GetSubKeyNames();
-
-                foreach (var subKeyName in subKeyNames)
+                using (var regKey = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"))
                 {
-                    var registryView = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                    var regSubKey = registryView.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + subKeyName);
-                    var appNameObject = regSubKey.GetValue("DisplayName");
-                    if (appNameObject != null && appNameObject.ToString().ToLower() == appName.ToLower())
+                    var subKeyNames = regKey.GetSubKeyNames();
+
+                    foreach (var subKeyName in subKeyNames)
                     {
-                        installedVersion = regSubKey.GetValue("DisplayVersion").ToString();
-                        break;
+                        using (var regSubKey = regKey.OpenSubKey(subKeyName))
+                        {
+                            var appNameObject = regSubKey.GetValue("DisplayName");
+                            if (appNameObject != null && appNameObject.ToString().ToLower() == appName.ToLower())
+                            {
+                                installedVersion = regSubKey.GetValue("DisplayVersion").ToString();
+                                break;
+                            }
+                        }
                     }
                 }
             }
@@ -61,19 +63,20 @@ namespace DimIQ
         }
 
         /// <summary>
-        /// Packs major, minor and a two-digit patch into one integer. For example, "v1.2.1" gives 1
-        /// + 2 + "01" = 1201, and "1.2.15" gives 1215. A patch longer than two digits becomes 99,
-        /// so "1.2.123" gives 1299. The version needs at least three dot-separated parts.
+        /// Packs major, a two-digit minor and a two-digit patch into one integer. For example,
+        /// "v1.2.1" gives 1 + "02" + "01" = 10201, "1.2.15" gives 10215 and "1.10.0" gives 11000,
+        /// below 2.0.0's 20000. A patch longer than two digits becomes 99, so "1.2.123" gives
+        /// 10299. The version needs at least three dot-separated parts.
         /// </summary>
         private static int GetVersionWithoutPatch(string version)
         {
-            // A missing version maps to 999, which is below 1201. An app that is not installed
+            // A missing version maps to 999, which is below 10201. An app that is not installed
             // therefore still gets the update toast.
             if (version == null) return 999;
 
             var versionNumbers = version.Split(new string[] {"."}, StringSplitOptions.None);
             var major = versionNumbers[0].Replace("v", "");
-            var minor = versionNumbers[1];
+            var minor = versionNumbers[1].PadLeft(2, Convert.ToChar("0"));
             var patch = versionNumbers[2].PadLeft(2, Convert.ToChar("0"));
             if (patch.Length > 2)
             {

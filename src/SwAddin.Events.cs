@@ -16,7 +16,7 @@ namespace DimIQ
         {
             var swDwg = (ModelDoc2)iSwApp.ActiveDoc;
             if (swDwg == null) return null;
-            docViewModels.TryGetValue(swDwg.GetPathName().ToLower(), out var docViewModel);
+            docViewModels.TryGetValue(SwxMethods.General.GetDocumentKey(swDwg), out var docViewModel);
             return docViewModel;
         }
 

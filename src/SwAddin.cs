@@ -318,7 +318,8 @@ namespace DimIQ
             bool ignorePreviousVersion = false,
                  result = iCmdMgr.GetGroupDataFromRegistry(mainCmdGroupID, out object registryIDs);
 
-            int[] knownIDs = { 0, 1, 2, 3, 4, 5 };
+            // The user IDs of the items added below; the donate item (4) is added only without a purchase.
+            int[] knownIDs = DimIqLicenseInfo.ActivePurch ? new[] { mainItemID2, mainItemID3, 3, 5 } : new[] { mainItemID2, mainItemID3, 3, 4, 5 };
             // CompareIDs sorts both lists, so only the set of IDs matters. Any difference from the
             // IDs SOLIDWORKS saved for this group makes the group be created while ignoring the
             // stored layout, and the tab is rebuilt below.
@@ -401,8 +402,8 @@ namespace DimIQ
 
                 var cmdBox = cmdTab.AddCommandTabBox();
 
-                var cmdIDs = new int[3];
-                var textDisplayStyles = new int[3];
+                var cmdIDs = new int[2];
+                var textDisplayStyles = new int[2];
 
                 cmdIDs[0] = cmdGroup.CommandID[cmdIndex[0]];
                 textDisplayStyles[0] = (int)swCommandTabButtonTextDisplayStyle_e.swCommandTabButton_TextBelow;
@@ -477,6 +478,7 @@ namespace DimIQ
         public void RemoveTaskPane(bool reAdd)
         {
             _dimIqTaskPaneView.DeleteView();
+            elementHost.Dispose();
             if (reAdd) AddTaskPane();
         }
 
@@ -492,21 +494,21 @@ namespace DimIQ
             }
 
             // docViewModels is keyed by the lower-cased path, so paths differing only in case
-            // share one view model.
+            // share one view model; a new drawing not saved yet is keyed by its title.
             var docHandler = openDocs[swDwg] as DrawingEventHandler;
 
             // An existing view model only gets its licence refreshed. The
             // suppressIncompleteCheckToast argument has effect only when a new view model is
             // created.
-            if (docViewModels.ContainsKey(swDwg.GetPathName().ToLower()))
+            if (docViewModels.ContainsKey(General.GetDocumentKey(swDwg)))
             {
-                docViewModel = docViewModels[swDwg.GetPathName().ToLower()];
+                docViewModel = docViewModels[General.GetDocumentKey(swDwg)];
                 docViewModel.UpdateLicense(DimIqLicenseInfo);
             }
             else
             { 
                 docViewModel = new TaskPaneViewModel(this, docHandler, iSwApp.ActiveDoc, suppressIncompleteCheckToast);
-                docViewModels.Add(swDwg.GetPathName().ToLower(), docViewModel);
+                docViewModels.Add(General.GetDocumentKey(swDwg), docViewModel);
             }
 
             // Read from the registry on every update, so a changed tolerance setting applies the
@@ -531,7 +533,7 @@ namespace DimIQ
             if (docViewModels == null) { return; }
             if (swDwg == null) { return; }
 
-            string swFilename = swDwg.GetPathName().ToLower();
+            string swFilename = General.GetDocumentKey(swDwg);
 
             if (docViewModels.ContainsKey(swFilename))
             {
@@ -857,7 +859,7 @@ namespace DimIQ
             if (General.ActiveDocIsDwg(swDwg))
             {
                 // _docLoaded is cleared here, after the task pane update above has already used
-                // it.
+                // it; for a part or assembly, below.
                 if (_docLoaded)
                 {
                     #region the xmlData is already loaded
@@ -875,14 +877,18 @@ namespace DimIQ
                     thread.Start();
                     #endregion
 
+                    // The sheet order pass waits for the sheet read, so the two never change the
+                    // drawing data at the same time.
                     if (swDwg != null && !_docLoading && !CheckingSheetOrder && !ReadingSheetData)
                     {
-                        var thread4 = new Thread(() => AddOrUpdateSheetOrderList());
+                        var thread4 = new Thread(() => { thread.Join(); AddOrUpdateSheetOrderList(); });
                         thread4.Start();
                     }
 
                 }
             }
+            // A part or assembly has no sheets to read, so its load is done with the pane update.
+            else _docLoaded = false;
             return 0;
         }
 
@@ -936,9 +942,9 @@ namespace DimIQ
             {
 
                 string TolClass = "";
-                if (docViewModels.ContainsKey(swDwg.GetPathName().ToLower()))
+                if (docViewModels.ContainsKey(General.GetDocumentKey(swDwg)))
                 {
-                    TolClass = docViewModels[swDwg.GetPathName().ToLower()].TolClass;
+                    TolClass = docViewModels[General.GetDocumentKey(swDwg)].TolClass;
                 }
 
                 ThirdPartyStorage.StoreDrawingData(swDwg, Tolerances, ref _xmlDrawingData, DimIqLicenseInfo.ActivePurch || DimIqLicenseInfo.ActiveTrial, TolClass);
@@ -1004,9 +1010,9 @@ namespace DimIQ
                 var issues = CheckMethods.GetDrawingIssueMessages(swDwg, false, this);
 
                 TaskPaneViewModel docViewModel = null;
-                if (docViewModels.ContainsKey(swDwg.GetPathName().ToLower()))
+                if (docViewModels.ContainsKey(General.GetDocumentKey(swDwg)))
                 {
-                    docViewModel = docViewModels[swDwg.GetPathName().ToLower()];
+                    docViewModel = docViewModels[General.GetDocumentKey(swDwg)];
                 }
                 // Iterate through each checkResult where RequiresFullCheck == true
                 if (docViewModel != null)

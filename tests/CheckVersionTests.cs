@@ -28,6 +28,11 @@ namespace DimIQ.Tests
             Assert.Empty(NotificationManager.Shown);
             CheckVersion.NotifyIfNewVersion("Dim IQ", "1.2.10");
             Assert.Equal("Dim IQ Update Available", NotificationManager.Shown.Single().Content.Title);
+
+            key.SetValue("DisplayVersion", "1.10.2"); // a two-digit minor is still older than 2.0.0
+            NotificationManager.ClearShown();
+            CheckVersion.NotifyIfNewVersion("Dim IQ", "2.0.0");
+            Assert.Single(NotificationManager.Shown);
         }
 
         [Fact]

@@ -23,6 +23,8 @@ namespace DimIQ.Tests
             Assert.Equal(9, settings.manualCheckLimit);
             Assert.Equal(5, settings.discountCodes["OLD"]);
             Assert.Single(settings.discountCodes);
+
+            Assert.Null(CloudAppSettings.ParseSettingsResponse(Answer("")).latestVersion); // an empty answer has no records
         }
 
         [Fact]

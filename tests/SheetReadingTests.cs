@@ -158,6 +158,20 @@ namespace DimIQ.Tests
         }
 
         [Fact]
+        public void Two_new_drawings_not_saved_yet_keep_their_data_apart()
+        {
+            var store = new Dictionary<string, string>();
+            var (_, first) = TestDrawing.Make("");
+            first.Title = "Draw1";
+            ReadBothSheets(first, store);
+            var (_, second) = TestDrawing.Make("");
+            second.Title = "Draw2";
+
+            Assert.Null(ThirdPartyStorage.ReadXMLDrawingData(second, ref store).SheetIndiciesWithData);
+            Assert.Equal(new[] { 1, 2 }, ThirdPartyStorage.ReadXMLDrawingData(first, ref store).SheetIndiciesWithData);
+        }
+
+        [Fact]
         public void Data_is_not_written_into_a_drawing_that_is_not_the_active_one()
         {
             var (app, dwg) = TestDrawing.Make();

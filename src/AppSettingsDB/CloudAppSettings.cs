@@ -54,7 +54,8 @@ namespace DimIQ.AppSettingsDB
             {
             }
 
-            if(respone == null) return defaultAppSettings;
+            // An error answer keeps the settings as they are, as when the server is down.
+            if(respone == null || !respone.IsSuccessStatusCode) return defaultAppSettings;
 
 
             // Parse response
@@ -85,9 +86,9 @@ namespace DimIQ.AppSettingsDB
             var jsonResponse = JsonConvert.DeserializeObject<AppSettingsJSON>(respone.Content.ReadAsStringAsync().Result);
 
 
-            // Get the last update version of the json database
+            // Get the last update version of the json database; an empty answer has no records
             DateTime maxTimeStamp = default(DateTime);
-            foreach (var version in jsonResponse.Database)
+            foreach (var version in jsonResponse?.Database ?? new database[0])
             {
                 DateTime thisTimeStamp = Convert.ToDateTime(version.TimeStamp);
                 if (thisTimeStamp > maxTimeStamp)
@@ -212,15 +213,18 @@ namespace DimIQ.AppSettingsDB
                 RegistryKey rk = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
                 string registryKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
 
-                foreach (string skName in rk.OpenSubKey(registryKey).GetSubKeyNames())
+                using (var uninstallKey = rk.OpenSubKey(registryKey))
                 {
-                    rk = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                    var tempKey = rk.OpenSubKey(registryKey + "\\" + skName);
-
-                    if (tempKey.GetValue("DisplayName") != null && tempKey.GetValue("DisplayName").ToString().ToLower() == appName.ToLower())
+                    foreach (string skName in uninstallKey.GetSubKeyNames())
                     {
-                        installedVersion = tempKey.GetValue("DisplayVersion").ToString();
-                        break;
+                        using (var tempKey = uninstallKey.OpenSubKey(skName))
+                        {
+                            if (tempKey.GetValue("DisplayName") != null && tempKey.GetValue("DisplayName").ToString().ToLower() == appName.ToLower())
+                            {
+                                installedVersion = tempKey.GetValue("DisplayVersion").ToString();
+                                break;
+                            }
+                        }
                     }
                 }
             }

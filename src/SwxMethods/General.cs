@@ -13,6 +13,13 @@ namespace DimIQ.SwxMethods
             swDoc != null && swDoc.GetType() == (int)swDocumentTypes_e.swDocDRAWING;
 
         /// <summary>
+        /// A document's key in the add-in's per-document dictionaries: its lower-cased path, or, for a new
+        /// document not saved yet, its title (Draw1, Draw2), so two new drawings stay apart.
+        /// </summary>
+        public static string GetDocumentKey(ModelDoc2 swDoc) =>
+            (swDoc.GetPathName() == "" ? swDoc.GetTitle() : swDoc.GetPathName()).ToLower();
+
+        /// <summary>
         /// The one-based position of a sheet in the drawing: the named sheet, else the given sheet, else the
         /// current one. 0 when the document is not a drawing or the sheet is not found.
         /// </summary>

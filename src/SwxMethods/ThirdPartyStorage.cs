@@ -32,7 +32,7 @@ namespace DimIQ.SwxMethods
         public static void RemoveXMLDataFromDictionary(ModelDoc2 swDoc, ref Dictionary<string, string> xmlNotes)
         {
             // Keys are lower-cased paths, so the lookup ignores case differences in the path.
-            string filepath = swDoc.GetPathName();
+            string filepath = General.GetDocumentKey(swDoc);
             if (xmlNotes.ContainsKey(filepath.ToLower())) xmlNotes.Remove(filepath.ToLower());
         }
 
@@ -81,7 +81,7 @@ namespace DimIQ.SwxMethods
             string xmlDrawingDataString = "";
 
             if (swDoc == null) return xmlDrawingDataString;
-            string path = swDoc.GetPathName();
+            string path = General.GetDocumentKey(swDoc);
             try
             {
                 bool noNotesXMLData = false;
@@ -428,10 +428,10 @@ namespace DimIQ.SwxMethods
             // Replaces the whole-drawing string under the lower-cased path, adding the key if
             // absent. A null document leaves the dictionary unchanged.
             if (swDwg == null) return;
-            if (!drawingData.ContainsKey(swDwg.GetPathName().ToLower()))
-                drawingData.Add(swDwg.GetPathName().ToLower(), xmlDrawingDataString);
+            if (!drawingData.ContainsKey(General.GetDocumentKey(swDwg)))
+                drawingData.Add(General.GetDocumentKey(swDwg), xmlDrawingDataString);
             else
-                drawingData[swDwg.GetPathName().ToLower()] = xmlDrawingDataString;
+                drawingData[General.GetDocumentKey(swDwg)] = xmlDrawingDataString;
         }
 
         /// <summary>
@@ -454,14 +454,14 @@ namespace DimIQ.SwxMethods
             }
 
             if (swActiveDoc == null) return;
-            if (swActiveDoc.GetPathName().ToLower() != swDwg.GetPathName().ToLower()) return;
+            if (General.GetDocumentKey(swActiveDoc) != General.GetDocumentKey(swDwg)) return;
             string xmlDrawingDataString = "";
             try
             {
-                if (xmlDrawingData.ContainsKey(swDwg.GetPathName().ToLower()))
+                if (xmlDrawingData.ContainsKey(General.GetDocumentKey(swDwg)))
                 {
                     // Joining a single element returns that element unchanged, so no ";" is added.
-                    xmlDrawingDataString = string.Join(";", new string[] { xmlDrawingData[swDwg.GetPathName().ToLower()] });
+                    xmlDrawingDataString = string.Join(";", new string[] { xmlDrawingData[General.GetDocumentKey(swDwg)] });
                 }
 
                 // Passing true opens the stream for writing. If the dictionary has no entry for

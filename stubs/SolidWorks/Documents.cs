@@ -45,8 +45,11 @@ namespace SolidWorks.Interop.sldworks
             SelectionManager = new SelectionMgr(_selection);
         }
 
+        /// <summary>The title of a new document that has no path yet, such as Draw1.</summary>
+        public string Title { get; set; }
+
         public string GetPathName() => _path;
-        public string GetTitle() => System.IO.Path.GetFileName(_path);
+        public string GetTitle() => Title ?? System.IO.Path.GetFileName(_path);
         public new int GetType() => _type;
         public object GetNext() => App?.NextDocument(this);
         public LayerMgr GetLayerManager() => LayerManager;
