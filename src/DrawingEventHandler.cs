@@ -59,22 +59,28 @@ namespace DimIQ
             // OnDestroy spins until this flag is false, so the drawing is not torn down mid-read.
             _swAddin.ReadingSheetData = true;
 
-            var drawingData = ThirdPartyStorage.ReadXMLDrawingData(_swDwg, ref _xmlDrawingData);
-
-            // Clear-selection events raised while the offsets are stored return immediately
-            // instead of re-entering.
-            SuppressClearSelectionEvent = true;
-
-            if (InspectionBalloons.StoreUpdatedBalloonOffsets(_swAddin, _swDwg, _selectedInspBalloons, ref drawingData))
+            try
             {
-                var xmlData = XmlData.SerializeXMLDrawingData(drawingData);
-                ThirdPartyStorage.WriteDataToDictionary(_swDwg, xmlData, ref _xmlDrawingData);
-            }
+                var drawingData = ThirdPartyStorage.ReadXMLDrawingData(_swDwg, ref _xmlDrawingData);
 
-            SuppressClearSelectionEvent = false;
-            // The selection captured by OnNewSelection is used once and then discarded.
-            _selectedInspBalloons = null;
-            _swAddin.ReadingSheetData = false;
+                // Clear-selection events raised while the offsets are stored return immediately
+                // instead of re-entering.
+                SuppressClearSelectionEvent = true;
+
+                if (InspectionBalloons.StoreUpdatedBalloonOffsets(_swAddin, _swDwg, _selectedInspBalloons, ref drawingData))
+                {
+                    var xmlData = XmlData.SerializeXMLDrawingData(drawingData);
+                    ThirdPartyStorage.WriteDataToDictionary(_swDwg, xmlData, ref _xmlDrawingData);
+                }
+            }
+            finally
+            {
+                // Reset even when reading or storing fails, or OnDestroy would wait for ever.
+                SuppressClearSelectionEvent = false;
+                // The selection captured by OnNewSelection is used once and then discarded.
+                _selectedInspBalloons = null;
+                _swAddin.ReadingSheetData = false;
+            }
 
             return 0;
         }

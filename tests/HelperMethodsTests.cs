@@ -13,6 +13,7 @@ namespace DimIQ.Tests
         [InlineData(10, 0.05, "Fine", true)]      // 6-30 band, fine 0.1
         [InlineData(10, 0.15, "Fine", false)]
         [InlineData(3, 0.25, "Coarse", false)]    // 3 closes the 0.5-3 band (coarse 0.2), not 3-6 (0.3)
+        [InlineData(10, 0.4, "Coarse", true)]     // 6-30 band, coarse 0.5 as ISO 2768-1 has it
         [InlineData(0.2, 0.04, "fine", true)]     // below the first band counts as the first band
         [InlineData(0, 0.01, "Fine", false)]
         [InlineData(2500, 0.01, "Fine", false)]   // above every band

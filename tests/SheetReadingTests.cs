@@ -85,16 +85,37 @@ namespace DimIQ.Tests
         }
 
         [Fact]
-        public void Only_the_tight_values_of_a_gtol_pass_the_tolerance_threshold()
+        public void Only_the_tight_values_of_a_gtol_and_tight_dimension_tolerances_pass_the_tolerance_threshold()
         {
             var (_, dwg) = TestDrawing.Make();
             var gtol = new Gtol { Name = "Gtol2" };
             gtol.Frames.Add(new[] { "", "0.01", "A", "", "", "" });
             gtol.Frames.Add(new[] { "", "2", "", "", "", "" });
-            dwg.Sheets[0].AddView(new View { Name = "Drawing View9" }).Add(gtol);
+            // SolidWorks gives the lower limit of a symmetric tolerance below the nominal as a negative value.
+            var signed = new DisplayDimension { Name = "D5@Drawing View9", Text = "10",
+                Dimension = new Dimension { Name = "D5", SystemValue = 0.010, Tolerance = new DimensionTolerance { MinValue = -0.00002, MaxValue = 0.00002 } } };
+            dwg.Sheets[0].AddView(new View { Name = "Drawing View9" }).Add(gtol).Add(signed);
             var data = ReadBothSheets(dwg, new Dictionary<string, string>());
 
-            Assert.Equal(new[] { "10 mm±0.02", "0.05", "0.01" }, Items(data.TolThresholdDims, 1));
+            Assert.Equal(new[] { "10 mm±0.02", "0.05", "10 mm±0.02", "0.01" }, Items(data.TolThresholdDims, 1));
+        }
+
+        [Fact]
+        public void A_weldment_cut_list_gives_its_item_numbers_and_a_dimension_without_a_model_dimension_is_passed_over()
+        {
+            var (_, dwg) = TestDrawing.Make();
+            var view = dwg.Sheets[0].AddView(new View { Name = "Drawing View9" });
+            view.Add(new TableAnnotation
+            {
+                Name = "Cut-List-Table1", Type = (int)swTableAnnotationType_e.swTableAnnotation_WeldmentCutList,
+                ColumnTypes = new[] { (int)swTableColumnTypes_e.swWeldmentTableColumnType_ItemNumber },
+                Cells = new[] { new[] { "ITEM NO." }, new[] { "1" }, new[] { "2" } }
+            });
+            view.Add(new DisplayDimension { Name = "D9@Drawing View9", Text = "5" });
+            var data = ReadBothSheets(dwg, new Dictionary<string, string>());
+
+            Assert.Equal(new[] { "1", "2" }, Items(data.WeldmentItems, 1));
+            Assert.Equal(new[] { "7" }, Items(data.HiddenDims, 1));
         }
 
         [Fact]

@@ -22,6 +22,7 @@ namespace DimIQ.Models
         private SwAddin _swAddin;
         private Dictionary<string, string> _xmlDrawingData;
         private bool _settingIgnoreStatus;
+        private static readonly object IgnoreLock = new object();
         public bool CanZoomTo
         {
             get => _canZoomTo;
@@ -124,64 +125,71 @@ namespace DimIQ.Models
 
         private void SetIgnored(bool isIgnored)
         {
-            do
-            { Application.DoEvents(); }
-            while (_swAddin.ReadingSheetData || _swAddin.CheckingSheetOrder || _settingIgnoreStatus);
-
-            _swAddin.ReadingSheetData = true;
-            _swAddin.CheckingSheetOrder = true;
-            _settingIgnoreStatus = true;
-
-            try
+            // One ignore change at a time across all issues: each reads, changes and writes back
+            // the whole ignore list, so two at once would lose one of the changes.
+            lock (IgnoreLock)
             {
-                DrawingData xmlData = ThirdPartyStorage.ReadXMLDrawingData(_swDwg, ref _xmlDrawingData);
-                if (xmlData.IgoredItemDetails == null)
-                {
-                    xmlData.IgoredItemDetails = new IgoredItemDetails[] { };
-                }
+                do
+                { Application.DoEvents(); }
+                while (_swAddin.ReadingSheetData || _swAddin.CheckingSheetOrder || _settingIgnoreStatus);
 
-                var iggnoredItems = xmlData.IgoredItemDetails.ToList();
-                // A skipped letter's IssueText is its letter alone, while its ignored item keeps the view and sheet of the item after the gap.
-                var json = iggnoredItems.FirstOrDefault(x => (x.ToString() == this.IssueText || x.Item == this.IssueText) && x.IssueType == this._issueType.ToString());
+                _swAddin.ReadingSheetData = true;
+                _swAddin.CheckingSheetOrder = true;
+                _settingIgnoreStatus = true;
 
-                if (isIgnored && json == null)
+                try
                 {
-                    IgoredItemDetails igoredItem = new IgoredItemDetails
+                    DrawingData xmlData = ThirdPartyStorage.ReadXMLDrawingData(_swDwg, ref _xmlDrawingData);
+                    if (xmlData.IgoredItemDetails == null)
                     {
-                        Item = this._issueDetails.Item,
-                        SheetName = this._issueDetails.SheetName,
-                        ViewName = this._issueDetails.ViewName,
-                        IssueType = _issueType.ToString(),
-                        IssueTitle = this._issueTitle
-                    };
-
-                    iggnoredItems.Add(igoredItem);
-                }
-                else if (!isIgnored)
-                {
-                    try
-                    {
-                        iggnoredItems.Remove(json);
+                        xmlData.IgoredItemDetails = new IgoredItemDetails[] { };
                     }
 
-                    catch (Exception ex)
-                    { }
+                    var iggnoredItems = xmlData.IgoredItemDetails.ToList();
+                    // A skipped letter's IssueText is its letter alone, while its ignored item keeps the view and sheet of the item after the gap.
+                    var json = iggnoredItems.FirstOrDefault(x => (x.ToString() == this.IssueText || x.Item == this.IssueText) && x.IssueType == this._issueType.ToString());
+
+                    if (isIgnored && json == null)
+                    {
+                        IgoredItemDetails igoredItem = new IgoredItemDetails
+                        {
+                            Item = this._issueDetails.Item,
+                            SheetName = this._issueDetails.SheetName,
+                            ViewName = this._issueDetails.ViewName,
+                            IssueType = _issueType.ToString(),
+                            IssueTitle = this._issueTitle
+                        };
+
+                        iggnoredItems.Add(igoredItem);
+                    }
+                    else if (!isIgnored)
+                    {
+                        try
+                        {
+                            iggnoredItems.Remove(json);
+                        }
+
+                        catch (Exception ex)
+                        { }
+                    }
+
+                    xmlData.IgoredItemDetails = iggnoredItems.ToArray();
+                    var xmlString = XmlData.SerializeXMLDrawingData(xmlData);
+
+                    ThirdPartyStorage.WriteDataToDictionary(_swDwg, xmlString, ref _xmlDrawingData);
+
+                    _settingIgnoreStatus = false;
                 }
-
-                xmlData.IgoredItemDetails = iggnoredItems.ToArray();
-                var xmlString = XmlData.SerializeXMLDrawingData(xmlData);
-
-                ThirdPartyStorage.WriteDataToDictionary(_swDwg, xmlString, ref _xmlDrawingData);
-
-                _settingIgnoreStatus = false;
-            }
-            catch (Exception ex)
-            { }
-            finally
-            {
-                _swAddin.ReadingSheetData = false;
-                _swAddin.CheckingSheetOrder = false;
-                _settingIgnoreStatus = false;
+                catch (Exception ex)
+                {
+                    HelperMethods.ShowToast("Dim IQ Error", ex.Message + Environment.NewLine + ex.InnerException?.Message, NotificationType.Error);
+                }
+                finally
+                {
+                    _swAddin.ReadingSheetData = false;
+                    _swAddin.CheckingSheetOrder = false;
+                    _settingIgnoreStatus = false;
+                }
             }
         }
 

@@ -113,23 +113,23 @@ namespace DimIQ.Models
                 },
                 new ToleranceModel()
                 {
-                    MinSize = 6, MaxSize = 30, Fine = 0.1, Medium = 0.2, Coarse = 0.3, VeryCoarse = 1.0
+                    MinSize = 6, MaxSize = 30, Fine = 0.1, Medium = 0.2, Coarse = 0.5, VeryCoarse = 1.0
                 },
                 new ToleranceModel()
                 {
-                    MinSize = 30, MaxSize = 120, Fine = 0.15, Medium = 0.3, Coarse = 0.5, VeryCoarse = 1.5
+                    MinSize = 30, MaxSize = 120, Fine = 0.15, Medium = 0.3, Coarse = 0.8, VeryCoarse = 1.5
                 },
                 new ToleranceModel()
                 {
-                    MinSize = 120, MaxSize = 400, Fine = 0.2, Medium = 0.5, Coarse = 0.8, VeryCoarse = 2.5
+                    MinSize = 120, MaxSize = 400, Fine = 0.2, Medium = 0.5, Coarse = 1.2, VeryCoarse = 2.5
                 },
                 new ToleranceModel()
                 {
-                    MinSize = 400, MaxSize = 1000, Fine = 0.3, Medium = 0.8, Coarse = 1.2, VeryCoarse = 4.0
+                    MinSize = 400, MaxSize = 1000, Fine = 0.3, Medium = 0.8, Coarse = 2.0, VeryCoarse = 4.0
                 },
                 new ToleranceModel()
                 {
-                    MinSize = 1000, MaxSize = 2000, Fine = 0.5, Medium = 1.2, Coarse = 2.0, VeryCoarse = 6.0
+                    MinSize = 1000, MaxSize = 2000, Fine = 0.5, Medium = 1.2, Coarse = 3.0, VeryCoarse = 6.0
                 }
             };
 

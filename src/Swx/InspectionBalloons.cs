@@ -5,6 +5,7 @@ using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
 using System.Windows.Forms;
 using DimIQ.SwxMethods;
+using Notification.Wpf;
 using View = SolidWorks.Interop.sldworks.View;
 
 namespace DimIQ.Swx
@@ -214,6 +215,7 @@ namespace DimIQ.Swx
                                     inspDim.ItemName = swAnn.GetName();
                                     inspDim.SheetName = sheetName;
                                     inspDim.ViewName = swView.Name;
+                                    inspDim.PosOffset = existingInspDim?.PosOffset;
                                     newInspectionDimList.Add(inspDim);
 
                                     // The number advances in update mode too, so it stays in step
@@ -278,6 +280,7 @@ namespace DimIQ.Swx
                                 inspDim.ItemName = gTolAnn.GetName();
                                 inspDim.SheetName = sheetName;
                                 inspDim.ViewName = swView.Name;
+                                inspDim.PosOffset = existingInspDim?.PosOffset;
                                 newInspectionDimList.Add(inspDim);
 
                                 nextBalloonNum += 1;
@@ -767,6 +770,7 @@ namespace DimIQ.Swx
             }
             catch (System.Exception ex)
             {
+                HelperMethods.ShowToast("Dim IQ Error", ex.Message + Environment.NewLine + ex.InnerException?.Message, NotificationType.Error);
                 return;
             }
             finally
@@ -791,9 +795,10 @@ namespace DimIQ.Swx
                 List<InspBalloon> existingInspectionDims = drawingData.InspectionDims?.ToList() ?? new List<InspBalloon>();
 
                 // A null list clears all stored balloons; otherwise the new entries are appended
-                // to the stored ones.
+                // to the stored ones, each replacing a stored entry for the same item, as reset and
+                // update renumber the items they list again (the offset comes along).
                 if (inspectionDimList != null)
-                    drawingData.InspectionDims = existingInspectionDims.Concat(inspectionDimList).ToArray();
+                    drawingData.InspectionDims = existingInspectionDims.Where(x => !inspectionDimList.Any(n => n.ItemName == x.ItemName && n.SheetName == x.SheetName && n.ViewName == x.ViewName)).Concat(inspectionDimList).ToArray();
                 else
                 {
                     drawingData.InspectionDims = new InspBalloon[0];
@@ -809,6 +814,7 @@ namespace DimIQ.Swx
             }
             catch (System.Exception ex)
             {
+                HelperMethods.ShowToast("Dim IQ Error", ex.Message + Environment.NewLine + ex.InnerException?.Message, NotificationType.Error);
                 return;
             }
             finally

@@ -158,7 +158,7 @@ namespace DimIQ.Swx
             }
             else if (tableType == swTableAnnotationType_e.swTableAnnotation_WeldmentCutList)
             {
-                columnType = swTableColumnTypes_e.swWeldTableColumnType_ItemNumber;
+                columnType = swTableColumnTypes_e.swWeldmentTableColumnType_ItemNumber;
             }
             else if (tableType == swTableAnnotationType_e.swTableAnnotation_WeldTable)
             {
@@ -386,7 +386,7 @@ namespace DimIQ.Swx
                             datumPairList.Add(new Details
                             {
                                 Item = datumLabel.Trim(),
-                                ItemName = swAnnotation.GetName(),
+                                ItemName = swAnnotation?.GetName(),
                                 SheetName = curSheetName,
                                 ViewName = viewName
                             });
@@ -463,7 +463,7 @@ namespace DimIQ.Swx
                             datumTargetList.Add(new Details
                             {
                                 Item = text.Trim(),
-                                ItemName = swAnnotation.GetName(),
+                                ItemName = swAnnotation?.GetName(),
                                 SheetName = curSheetName,
                                 ViewName = swView.Name
                             });
@@ -880,7 +880,6 @@ namespace DimIQ.Swx
                         {
                             Annotation swAnnotation = swGtol.GetAnnotation();
 
-                            bool aboveThresholdFrame = false;
                             // Frame indices are 1-based, so the loop runs from 1 through
                             // GetFrameCount().
                             for (short i = 1; i < swGtol.GetFrameCount() + 1; i++)
@@ -888,6 +887,8 @@ namespace DimIQ.Swx
                                 GtolFrame myFrame = swGtol.GetFrame(i);
                                 foreach (var val in (object[])swGtol.GetFrameValues(i))
                                 {
+                                    // Each value is judged on its own.
+                                    bool aboveThresholdFrame = false;
                                     double dVal = 0;
                                     // Only values that parse as numbers are checked; datum letters
                                     // and empty slots are passed over.
@@ -906,9 +907,6 @@ namespace DimIQ.Swx
                                             }
                                         }
 
-                                        // The flag is not reset per value. Once it is set, every
-                                        // later numeric value in this Gtol is recorded too,
-                                        // including zero.
                                         if (aboveThresholdFrame)
                                         {
                                             tolThreshDims.Add(new Details
@@ -998,7 +996,8 @@ namespace DimIQ.Swx
 
             // Scaling happens after the callout override, so callout values must be in the same
             // system units as the dimension tolerance.
-            tolVals[0] *= 1000;
+            // A lower limit below the nominal comes negative; its size is kept.
+            tolVals[0] = Math.Abs(tolVals[0]) * 1000;
             tolVals[1] *= 1000;
 
             tolVals[2] = tolVals[0] + tolVals[1];
@@ -1052,7 +1051,7 @@ namespace DimIQ.Swx
 
                     // The owner feature of a drawing dimension is its view, so its name is matched
                     // against the sheet's view names.
-                    string parentViewName = dim.GetFeatureOwner().Name;
+                    string parentViewName = dim?.GetFeatureOwner()?.Name;
 
                     // Check if dimension is in any view on the current sheet
                     if (curSheetViewNames.Contains(parentViewName))

@@ -126,7 +126,7 @@ namespace DimIQ.Swx
             }
             else if (tableType == swTableAnnotationType_e.swTableAnnotation_WeldmentCutList)
             {
-                colType = swTableColumnTypes_e.swWeldTableColumnType_ItemNumber;
+                colType = swTableColumnTypes_e.swWeldmentTableColumnType_ItemNumber;
             }
             else if (tableType == swTableAnnotationType_e.swTableAnnotation_WeldTable)
             {
@@ -325,7 +325,7 @@ namespace DimIQ.Swx
                             lst.Add(new Details
                             {
                                 Item = strVal.Trim(),
-                                ItemName = swAnn.GetName(),
+                                ItemName = swAnn?.GetName(),
                                 SheetName = strSheet,
                                 ViewName = viewName
                             });
@@ -394,7 +394,7 @@ namespace DimIQ.Swx
                             lst.Add(new Details
                             {
                                 Item = strVal.Trim(),
-                                ItemName = swAnn.GetName(),
+                                ItemName = swAnn?.GetName(),
                                 SheetName = strSheet,
                                 ViewName = swView.Name
                             });
@@ -831,10 +831,12 @@ namespace DimIQ.Swx
                 }
             }
 
-            minMaxTol[0] *= 1000; //convert to mm
+            // A lower limit below the nominal comes negative; its size is kept, as the text and
+            // the band width below take it.
+            minMaxTol[0] = Math.Abs(minMaxTol[0]) * 1000; //convert to mm
             minMaxTol[1] *= 1000; //convert to mm
-            // [2] is the plain sum of the two converted limits. With 0.00005 and 0.0001 m the
-            // array holds 0.05, 0.1 and 0.15. All three stay 0 when there is no dimension or no
+            // [2] is the band width, the sum of the two converted limits. With -0.00005 and 0.0001 m
+            // the array holds 0.05, 0.1 and 0.15. All three stay 0 when there is no dimension or no
             // tolerance object.
             minMaxTol[2] = minMaxTol[0] + minMaxTol[1];
             return minMaxTol;
@@ -879,7 +881,7 @@ namespace DimIQ.Swx
                 {
                     Dimension swDim = swDispDim.GetDimension2(0);
 
-                    if (validViews.Contains(swDim.GetFeatureOwner().Name))
+                    if (validViews.Contains(swDim?.GetFeatureOwner()?.Name))
                     {
                         Annotation swAnn = (Annotation)swDispDim.GetAnnotation();
                         string str = swDim?.Name ?? "<unnamed>";

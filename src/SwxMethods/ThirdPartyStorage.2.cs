@@ -628,10 +628,11 @@ namespace DimIQ.SwxMethods
                 // subtract or add 1 back.
                 ++lastIndexOfNewSheetOrder;
 
-                // THE SHEET NAME...
-                string movedSheetName = newSheetOrder[firstIndexOfNewSheetOrder - 1];
-                // The moved sheet is taken to be the name now at the first changed position. Its
-                // stored entries are found by its 1-based position in the previous order.
+                // THE SHEET NAME... A sheet moved down leaves the first changed position for the
+                // last one; a sheet moved up goes from the last changed position to the first.
+                bool movedDown = prevSheetOrder[firstIndexOfNewSheetOrder - 1] == newSheetOrder[lastIndexOfNewSheetOrder - 1];
+                string movedSheetName = movedDown ? prevSheetOrder[firstIndexOfNewSheetOrder - 1] : newSheetOrder[firstIndexOfNewSheetOrder - 1];
+                // Its stored entries are found by its 1-based position in the previous order.
                 int prevIndexOfMovedSheet = prevSheetOrder.IndexOf(movedSheetName) + 1;
 
                 /// -------------------------------------------------------------------------
@@ -642,9 +643,13 @@ namespace DimIQ.SwxMethods
                 // GENERIC FUNCTION TO PROCESS SHEET DATA
                 ProcessSheetData(xmlDrawingData, (array, i, sheetData, ignoredItems) =>
                 {
+                    // Ignored items have no sheet index.
+                    if (sheetData == null) return;
                     // Worked example, moving the last sheet to the front: prev [A,B,C], new
                     // [C,A,B] gives first 1, last 3 and moved sheet C at old index 3. C's entries
                     // go 3 to 99, A's go 1 to 2, B's go 2 to 3, and the next pass sets 99 to 1.
+                    // Moving A down to the end instead, B's and C's entries go down by one and A's
+                    // end at 3. Sheets outside the changed range keep their index.
                     if (sheetData.SheetIndex == prevIndexOfMovedSheet)
                     {
                         // SET TO 99 SO...
@@ -652,12 +657,9 @@ namespace DimIQ.SwxMethods
                     }
                     else if (sheetData.SheetIndex >= firstIndexOfNewSheetOrder && sheetData.SheetIndex <= lastIndexOfNewSheetOrder)
                     {
-                        // THE SHEETS BETWEEN THE TWO NUMBERS IN THE CHANGED ARRAY LIST... NEED TO INCREMENT BY ONE
-                        ++sheetData.SheetIndex;
-                    }
-                    else if (sheetData.SheetIndex < firstIndexOfNewSheetOrder)
-                    {
-                        --sheetData.SheetIndex;
+                        // THE SHEETS BETWEEN THE TWO NUMBERS IN THE CHANGED ARRAY LIST... NEED TO MOVE BY ONE
+                        if (movedDown) --sheetData.SheetIndex;
+                        else ++sheetData.SheetIndex;
                     }
                 });
 
@@ -667,11 +669,11 @@ namespace DimIQ.SwxMethods
                     // 99 marks the moved sheet's entries so the range shift in the first pass
                     // skips them. Only this second pass gives them their new index, after every
                     // other entry has been shifted.
-                    if (sheetData.SheetIndex == 99)
+                    if (sheetData?.SheetIndex == 99)
                     {
                         // UPDATE THE MOVED SHEET ONCE
                         // ...THE SHEET INDEX BEING MOVED TO....
-                        sheetData.SheetIndex = firstIndexOfNewSheetOrder;
+                        sheetData.SheetIndex = movedDown ? lastIndexOfNewSheetOrder : firstIndexOfNewSheetOrder;
                     }
                 });
 
@@ -712,7 +714,8 @@ namespace DimIQ.SwxMethods
             {
                 // The slot is set to null, not removed, so the array keeps its length. Example:
                 // prev [A,B,C], new [A,C] removes B at index 2, nulls its entries and moves C's
-                // entries from 3 to 2.
+                // entries from 3 to 2. Ignored items have no sheet index.
+                if (sheetData == null) return;
                 if (sheetData.SheetIndex == removedSheetIndex)
                 {
                     // IF THIS IS THE ONE THAT WAS DELETED... DELETE THE DATA CORRESPONDING TO THIS SHEET
