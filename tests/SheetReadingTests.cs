@@ -108,7 +108,7 @@ namespace DimIQ.Tests
             view.Add(new TableAnnotation
             {
                 Name = "Cut-List-Table1", Type = (int)swTableAnnotationType_e.swTableAnnotation_WeldmentCutList,
-                ColumnTypes = new[] { (int)swTableColumnTypes_e.swWeldmentTableColumnType_ItemNumber },
+                ColumnTypes = new[] { (int)swTableColumnTypes_e.swWeldTableColumnType_ItemNumber },
                 Cells = new[] { new[] { "ITEM NO." }, new[] { "1" }, new[] { "2" } }
             });
             view.Add(new DisplayDimension { Name = "D9@Drawing View9", Text = "5" });

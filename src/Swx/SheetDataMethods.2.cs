@@ -158,7 +158,7 @@ namespace DimIQ.Swx
             }
             else if (tableType == swTableAnnotationType_e.swTableAnnotation_WeldmentCutList)
             {
-                columnType = swTableColumnTypes_e.swWeldmentTableColumnType_ItemNumber;
+                columnType = swTableColumnTypes_e.swWeldTableColumnType_ItemNumber;
             }
             else if (tableType == swTableAnnotationType_e.swTableAnnotation_WeldTable)
             {

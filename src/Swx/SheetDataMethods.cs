@@ -126,7 +126,7 @@ namespace DimIQ.Swx
             }
             else if (tableType == swTableAnnotationType_e.swTableAnnotation_WeldmentCutList)
             {
-                colType = swTableColumnTypes_e.swWeldmentTableColumnType_ItemNumber;
+                colType = swTableColumnTypes_e.swWeldTableColumnType_ItemNumber;
             }
             else if (tableType == swTableAnnotationType_e.swTableAnnotation_WeldTable)
             {

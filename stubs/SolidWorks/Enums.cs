@@ -18,7 +18,7 @@ namespace SolidWorks.Interop.swconst
         swTableAnnotation_WeldTable = 7
     }
 
-    public enum swTableColumnTypes_e { swBomTableColumnType_ItemNumber = 1, swWeldmentTableColumnType_ItemNumber = 201, swWeldTableColumnType_ItemNumber = 301 }
+    public enum swTableColumnTypes_e { swBomTableColumnType_ItemNumber = 1, swWeldTableColumnType_ItemNumber = 301 }
 
     public enum swDetailingNoteTextContent_e
     {
