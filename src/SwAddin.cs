@@ -293,9 +293,9 @@ namespace DimIQ
             RemoveTaskPane(false);
             DetachEventHandlers();
 
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(iCmdMgr);
+            Marshal.ReleaseComObject(iCmdMgr);
             iCmdMgr = null;
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(iSwApp);
+            Marshal.ReleaseComObject(iSwApp);
             iSwApp = null;
             //The addin _must_ call GC.Collect() here in order to retrieve all managed code pointers 
             GC.Collect();
@@ -318,8 +318,8 @@ namespace DimIQ
             bool ignorePreviousVersion = false,
                  result = iCmdMgr.GetGroupDataFromRegistry(mainCmdGroupID, out object registryIDs);
 
-            // The user IDs of the items added below; the donate item (4) is added only without a purchase.
-            int[] knownIDs = DimIqLicenseInfo.ActivePurch ? new[] { mainItemID2, mainItemID3, 3, 5 } : new[] { mainItemID2, mainItemID3, 3, 4, 5 };
+            // The user IDs of the items added below; the donate item is added only without a purchase.
+            int[] knownIDs = DimIqLicenseInfo.ActivePurch ? new[] { mainItemID2, mainItemID3, mainItemID4, mainItemID6 } : new[] { mainItemID2, mainItemID3, mainItemID4, mainItemID5, mainItemID6 };
             // CompareIDs sorts both lists, so only the set of IDs matters. Any difference from the
             // IDs SOLIDWORKS saved for this group makes the group be created while ignoring the
             // stored layout, and the tab is rebuilt below.
@@ -365,15 +365,15 @@ namespace DimIQ
                 mainItemID3, menuToolbarOption);
 
             cmdGroup.AddSpacer(-1);
-            cmdGroup.AddCommandItem2("Visit dordafen.ca", -1, "Visit dordafen.ca", "Visit dordafen.ca", -1, "VisitDordaFen", "EnableAlways", 3, menuToolbarOption);
+            cmdGroup.AddCommandItem2("Visit dordafen.ca", -1, "Visit dordafen.ca", "Visit dordafen.ca", -1, "VisitDordaFen", "EnableAlways", mainItemID4, menuToolbarOption);
             // The licence must already be resolved here: the donate item is added only without a
             // purchase, which is why ConnectToSW validates licences before building commands.
             if (!DimIqLicenseInfo.ActivePurch)
             {
-                cmdGroup.AddCommandItem2("Donate at buymeacoffee.com", -1, "Donate", "Donate", -1, "VisitBuyMeACoffee", "EnableAlways", 4, menuToolbarOption);
+                cmdGroup.AddCommandItem2("Donate at buymeacoffee.com", -1, "Donate", "Donate", -1, "VisitBuyMeACoffee", "EnableAlways", mainItemID5, menuToolbarOption);
             }
             cmdGroup.AddSpacer(-1);
-            cmdGroup.AddCommandItem2($"About {APPNAME}", -1, "About", "About", -1, "OpenAbout", "EnableAlways", 5, menuToolbarOption);
+            cmdGroup.AddCommandItem2($"About {APPNAME}", -1, "About", "About", -1, "OpenAbout", "EnableAlways", mainItemID6, menuToolbarOption);
 
 
             cmdGroup.HasToolbar = true;
@@ -382,7 +382,7 @@ namespace DimIQ
 
             #region Add Tab to SW
 
-            CommandTab? cmdTab;
+            CommandTab cmdTab;
 
             // The tab is shown for drawings and when no document is open.
             const int tabId = (int)(swDocumentTypes_e.swDocDRAWING | swDocumentTypes_e.swDocNONE);
@@ -683,14 +683,14 @@ namespace DimIQ
                 {
                     case (int)swDocumentTypes_e.swDocPART:
                         {
-                            docHandler = new PartEventHandler((ModelDoc2)modDoc, this);
+                            docHandler = new PartEventHandler(modDoc, this);
                             break;
 
                         }
 
                     case (int)swDocumentTypes_e.swDocASSEMBLY:
                         {
-                            docHandler = new AssemblyEventHandler((ModelDoc2)modDoc, this);
+                            docHandler = new AssemblyEventHandler(modDoc, this);
                             break;
                         }
 
@@ -721,10 +721,8 @@ namespace DimIQ
         /// </summary>
         public bool DetachModelEventHandler(ModelDoc2 modDoc)
         {
-            DocumentEventHandler _ = (DocumentEventHandler)openDocs[modDoc];
             //Detaching event handlers appears to be problematic...
             openDocs.Remove(modDoc);
-            modDoc = null;
 
 
             return true;
@@ -881,8 +879,8 @@ namespace DimIQ
                     // drawing data at the same time.
                     if (swDwg != null && !_docLoading && !CheckingSheetOrder && !ReadingSheetData)
                     {
-                        var thread4 = new Thread(() => { thread.Join(); AddOrUpdateSheetOrderList(); });
-                        thread4.Start();
+                        var sheetOrderThread = new Thread(() => { thread.Join(); AddOrUpdateSheetOrderList(); });
+                        sheetOrderThread.Start();
                     }
 
                 }
