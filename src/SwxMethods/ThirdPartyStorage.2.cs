@@ -30,16 +30,16 @@ namespace DimIQ.SwxMethods
         #region Methods: Manipulate XML Data
 
         // REMOVES DATA FROM 3RD PARTY STORAGE
-        public static void RemoveXMLDataFromDictionary(ModelDoc2 swDoc, ref Dictionary<string, string> xmlNotes)
+        public static void RemoveXMLDataFromDictionary(ModelDoc2 swDoc, ref Dictionary<string, string> xmlDrawingData)
         {
             // GET THE DOC PATH NAME
             string pathName = swDoc.GetPathName();
 
             // Every method keys the dictionary by the lowercased path, so paths that differ only
             // in case share one entry.
-            if (xmlNotes.ContainsKey(pathName.ToLower()))
+            if (xmlDrawingData.ContainsKey(pathName.ToLower()))
             {
-                xmlNotes.Remove(pathName.ToLower());
+                xmlDrawingData.Remove(pathName.ToLower());
             }
         }
 

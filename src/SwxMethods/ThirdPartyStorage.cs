@@ -28,12 +28,12 @@ namespace DimIQ.SwxMethods
         /// Removes the XML drawing data matching the current drawing filepath from the dictionary
         /// </summary>
         /// <param name="swDoc"></param>
-        /// <param name="xmlNotes"></param>
-        public static void RemoveXMLDataFromDictionary(ModelDoc2 swDoc, ref Dictionary<string, string> xmlNotes)
+        /// <param name="xmlDrawingData"></param>
+        public static void RemoveXMLDataFromDictionary(ModelDoc2 swDoc, ref Dictionary<string, string> xmlDrawingData)
         {
             // Keys are lower-cased paths, so the lookup ignores case differences in the path.
             string filepath = General.GetDocumentKey(swDoc);
-            if (xmlNotes.ContainsKey(filepath.ToLower())) xmlNotes.Remove(filepath.ToLower());
+            if (xmlDrawingData.ContainsKey(filepath)) xmlDrawingData.Remove(filepath);
         }
 
         /// <summary>
@@ -84,24 +84,24 @@ namespace DimIQ.SwxMethods
             string path = General.GetDocumentKey(swDoc);
             try
             {
-                bool noNotesXMLData = false;
-                if (xmlDrawingData.ContainsKey(path.ToLower())) // Base drawing filepath to find annotation data
+                bool notCached = false;
+                if (xmlDrawingData.ContainsKey(path)) // Base drawing filepath to find annotation data
                 {
-                    xmlDrawingDataString = xmlDrawingData[path.ToLower()];
+                    xmlDrawingDataString = xmlDrawingData[path];
                 }
                 else // Add path to local dictionary
                 {
                     // A drawing with no stored stream stays cached as "", so its file is not read
                     // again while the entry exists.
-                    xmlDrawingData.Add(path.ToLower(), xmlDrawingDataString);
-                    noNotesXMLData = true;
+                    xmlDrawingData.Add(path, xmlDrawingDataString);
+                    notCached = true;
                 }
 
-                if (noNotesXMLData) // Read from asssembly drawing in SolidWorks to populate local dictionary
+                if (notCached) // Read from asssembly drawing in SolidWorks to populate local dictionary
                 {
-                    string NotesXMLData = ReadXMLDataFromStorage(swDoc);
-                    xmlDrawingData[path.ToLower()] = NotesXMLData;
-                    xmlDrawingDataString = NotesXMLData;
+                    string storedXmlData = ReadXMLDataFromStorage(swDoc);
+                    xmlDrawingData[path] = storedXmlData;
+                    xmlDrawingDataString = storedXmlData;
                 }
             }
             catch (Exception)
@@ -120,7 +120,7 @@ namespace DimIQ.SwxMethods
             string xmlDrawingDataString = "";
             try
             {
-                IStream iStr = swDwg.IGet3rdPartyStorage(DimIQ.SwxMethods.ThirdPartyStorage.THIRDPARTYSTREAMNAME, false);
+                IStream iStr = swDwg.IGet3rdPartyStorage(THIRDPARTYSTREAMNAME, false);
 
                 // No stream means no stored data; the storage is still released because it was
                 // requested.
@@ -130,10 +130,9 @@ namespace DimIQ.SwxMethods
                     return "";
                 }
 
-                System.Runtime.InteropServices.ComTypes.STATSTG iStreamStats = new System.Runtime.InteropServices.ComTypes.STATSTG();
                 // STATFLAG_NONAME asks only for the size, so no name string is allocated. cbSize
                 // sets the buffer to the whole stream.
-                iStr.Stat(out iStreamStats, 1); // STATFLAG_NONAME
+                iStr.Stat(out System.Runtime.InteropServices.ComTypes.STATSTG iStreamStats, 1); // STATFLAG_NONAME
                 byte[] iByte = new byte[iStreamStats.cbSize];
                 IntPtr iRecordsByte = new IntPtr(0);
                 // The whole stream is read in one call. A zero pointer means the count of bytes
@@ -251,7 +250,7 @@ namespace DimIQ.SwxMethods
                 _balloonOverrides.Add(balloonItems.BalloonOverrides);
                 _BOMItems.Add(BOMItems);
                 _weldItems.Add(weldItems);
-                _weldmentItems?.Add(weldmentItems);
+                _weldmentItems.Add(weldmentItems);
 
                 drawingData.Balloons = _balloons.ToArray();
                 drawingData.BalloonOverrides = _balloonOverrides.ToArray();
@@ -422,16 +421,16 @@ namespace DimIQ.SwxMethods
         /// </summary>
         /// <param name="swDwg"></param>
         /// <param name="xmlDrawingDataString"></param>
-        /// <param name="drawingData"></param>
-        public static void WriteDataToDictionary(ModelDoc2 swDwg, string xmlDrawingDataString, ref Dictionary<string, string> drawingData)
+        /// <param name="xmlDrawingData"></param>
+        public static void WriteDataToDictionary(ModelDoc2 swDwg, string xmlDrawingDataString, ref Dictionary<string, string> xmlDrawingData)
         {
             // Replaces the whole-drawing string under the lower-cased path, adding the key if
             // absent. A null document leaves the dictionary unchanged.
             if (swDwg == null) return;
-            if (!drawingData.ContainsKey(General.GetDocumentKey(swDwg)))
-                drawingData.Add(General.GetDocumentKey(swDwg), xmlDrawingDataString);
+            if (!xmlDrawingData.ContainsKey(General.GetDocumentKey(swDwg)))
+                xmlDrawingData.Add(General.GetDocumentKey(swDwg), xmlDrawingDataString);
             else
-                drawingData[General.GetDocumentKey(swDwg)] = xmlDrawingDataString;
+                xmlDrawingData[General.GetDocumentKey(swDwg)] = xmlDrawingDataString;
         }
 
         /// <summary>
@@ -460,13 +459,12 @@ namespace DimIQ.SwxMethods
             {
                 if (xmlDrawingData.ContainsKey(General.GetDocumentKey(swDwg)))
                 {
-                    // Joining a single element returns that element unchanged, so no ";" is added.
-                    xmlDrawingDataString = string.Join(";", new string[] { xmlDrawingData[General.GetDocumentKey(swDwg)] });
+                    xmlDrawingDataString = xmlDrawingData[General.GetDocumentKey(swDwg)];
                 }
 
                 // Passing true opens the stream for writing. If the dictionary has no entry for
                 // this path, zero bytes are written.
-                IStream iStr = swDwg.IGet3rdPartyStorage(DimIQ.SwxMethods.ThirdPartyStorage.THIRDPARTYSTREAMNAME, true);
+                IStream iStr = swDwg.IGet3rdPartyStorage(THIRDPARTYSTREAMNAME, true);
 
                 if (iStr == null)
                 {
@@ -475,9 +473,8 @@ namespace DimIQ.SwxMethods
                 }
 
                 IntPtr iRecordsByte = IntPtr.Zero;
-                byte[] iByte = null;
                 // The bytes are UTF-8 so they match the decoding in ReadXMLDataFromStorage.
-                iByte = System.Text.Encoding.UTF8.GetBytes(xmlDrawingDataString);
+                byte[] iByte = System.Text.Encoding.UTF8.GetBytes(xmlDrawingDataString);
                 iStr.Write(iByte, iByte.Length, iRecordsByte);
                 swDwg.IRelease3rdPartyStorage(THIRDPARTYSTREAMNAME);
                 Marshal.ReleaseComObject(iStr);
@@ -497,11 +494,11 @@ namespace DimIQ.SwxMethods
         /// have the same length. Sheet indices are left unchanged. Example: prev [A,B,C] and new
         /// [A,X,C] give index 1, and every stored "B" becomes "X".
         /// </summary>
-        public static void UpdateRenamedSheet(ModelDoc2 swDwg, List<string> prevSheetOrder, List<string> newSheetOrder, ref Dictionary<string, string> _xmlDrawingData) //Renaming sheets only
+        public static void UpdateRenamedSheet(ModelDoc2 swDwg, List<string> prevSheetOrder, List<string> newSheetOrder, ref Dictionary<string, string> xmlDrawingData) //Renaming sheets only
         {
             try
             {
-                DrawingData drawingData = ReadXMLDrawingData(swDwg, ref _xmlDrawingData); // Read xml sheet data of the drawing to update
+                DrawingData drawingData = ReadXMLDrawingData(swDwg, ref xmlDrawingData); // Read xml sheet data of the drawing to update
                 if (drawingData == null) return;
 
                 // Determine which sheet was renamed
@@ -512,7 +509,7 @@ namespace DimIQ.SwxMethods
 
                 // A standalone detail item is renamed directly; for a sheet record every entry of
                 // its Details is renamed.
-                void updateDetail<T>(Array array, int i, ISheetData sheetData, IDetails item)
+                void updateDetail(Array array, int i, ISheetData sheetData, IDetails item)
                 {
                     if (item != null)
                     {
@@ -529,10 +526,10 @@ namespace DimIQ.SwxMethods
                     }
                 }
 
-                ProcessSheetData(drawingData, updateDetail<SheetData>);
+                ProcessSheetData(drawingData, updateDetail);
 
                 string drawingDataString = XmlData.SerializeXMLDrawingData(drawingData); // Convert data to xml string to store
-                WriteDataToDictionary(swDwg, drawingDataString, ref _xmlDrawingData);
+                WriteDataToDictionary(swDwg, drawingDataString, ref xmlDrawingData);
             }
             catch (Exception)
             {
@@ -546,21 +543,21 @@ namespace DimIQ.SwxMethods
         /// [A,B,C] and new [C,A,B] send C's records 3→1, A's 1→2 and B's 2→3. Ignored items and
         /// inspection balloons are passed over.
         /// </summary>
-        public static void SwapStoredSheetIndicies(ModelDoc2 swDwg, List<string> prevSheetOrder, List<string> newSheetOrder, ref Dictionary<string, string> _xmlDrawingData)
+        public static void SwapStoredSheetIndicies(ModelDoc2 swDwg, List<string> prevSheetOrder, List<string> newSheetOrder, ref Dictionary<string, string> xmlDrawingData)
         {
             try
             {
-                DrawingData drawingData = ReadXMLDrawingData(swDwg, ref _xmlDrawingData); // Read xml sheet data of the drawing to update
+                DrawingData drawingData = ReadXMLDrawingData(swDwg, ref xmlDrawingData); // Read xml sheet data of the drawing to update
                 if (drawingData == null) return;
 
-                void updateDetail<T>(Array array, int i, ISheetData sheetData, IDetails item)
+                void updateDetail(Array array, int i, ISheetData sheetData, IDetails item)
                 {
                     if (sheetData != null) sheetData.SheetIndex = newSheetOrder.IndexOf(prevSheetOrder[sheetData.SheetIndex - 1]) + 1;
                 }
-                ProcessSheetData(drawingData, updateDetail<SheetData>);
+                ProcessSheetData(drawingData, updateDetail);
 
                 string drawingDataString = XmlData.SerializeXMLDrawingData(drawingData); // Convert data to xml string to store
-                WriteDataToDictionary(swDwg, drawingDataString, ref _xmlDrawingData);
+                WriteDataToDictionary(swDwg, drawingDataString, ref xmlDrawingData);
             }
             catch (Exception)
             {
@@ -572,19 +569,19 @@ namespace DimIQ.SwxMethods
         /// Drops the records of a deleted sheet and closes the gap. Example: prev [A,B,C] and new
         /// [A,C] remove B at index 2, so records for sheet 2 are dropped and sheet 3 becomes 2.
         /// </summary>
-        public static void ShiftStoredSheetIndiciesOnRemoveSheet(ModelDoc2 swDwg, List<string> prevSheetOrder, List<string> newSheetOrder, ref Dictionary<string, string> _xmlDrawingData)
+        public static void ShiftStoredSheetIndiciesOnRemoveSheet(ModelDoc2 swDwg, List<string> prevSheetOrder, List<string> newSheetOrder, ref Dictionary<string, string> xmlDrawingData)
         {
-            DrawingData drawingData = ReadXMLDrawingData(swDwg, ref _xmlDrawingData); // Read xml sheet data of the drawing to update
+            DrawingData drawingData = ReadXMLDrawingData(swDwg, ref xmlDrawingData); // Read xml sheet data of the drawing to update
             if (drawingData == null) return;
 
             // Determine which sheet was deleted
-            var retainedItems = prevSheetOrder.Where(x => !newSheetOrder.Contains(x));
+            var removedSheets = prevSheetOrder.Where(x => !newSheetOrder.Contains(x));
             // With one sheet removed, the join yields exactly that sheet's name, which is then
             // looked up in the old order.
-            string removedSheetName = string.Join(" ", retainedItems.ToList()); // Assuming only one sheet is ever removed
+            string removedSheetName = string.Join(" ", removedSheets.ToList()); // Assuming only one sheet is ever removed
             int removedSheetIndex = prevSheetOrder.IndexOf(removedSheetName) + 1;
 
-            void removeDataForSheet<T>(Array array, int i, ISheetData sheetData, IDetails item)
+            void removeDataForSheet(Array array, int i, ISheetData sheetData, IDetails item)
             {
                 // Nulling the slot drops this sheet's record but keeps the array length;
                 // ProcessSheetData skips such null slots on later passes. Ignored items and
@@ -592,11 +589,11 @@ namespace DimIQ.SwxMethods
                 if (sheetData == null) return;
                 if (sheetData.SheetIndex == removedSheetIndex) array.SetValue(null, i);
                 else if (sheetData.SheetIndex > removedSheetIndex) sheetData.SheetIndex--;
-            };
-            ProcessSheetData(drawingData, removeDataForSheet<SheetData>);
+            }
+            ProcessSheetData(drawingData, removeDataForSheet);
 
             string drawingDataString = XmlData.SerializeXMLDrawingData(drawingData); // Convert data to xml string to store
-            WriteDataToDictionary(swDwg, drawingDataString, ref _xmlDrawingData);
+            WriteDataToDictionary(swDwg, drawingDataString, ref xmlDrawingData);
         }
 
         /// <summary>
