@@ -8,7 +8,6 @@ using static DimIQ.Data.ParseData;
 using Notification.Wpf;
 using DimIQ.Models;
 using System.Windows.Forms;
-using System.Diagnostics.Eventing.Reader;
 
 namespace DimIQ
 {
@@ -112,9 +111,9 @@ namespace DimIQ
                     var issueTitle = "Missing Balloon";
                     var severityRegValueName = "BalloonsMissing_LVL";
 
-                    List<string> missingBalloonViewNames = GetMissingBalloons(drawingData, issueType);
+                    List<string> missingBalloonItems = GetMissingBalloons(drawingData, issueType);
 
-                    if (missingBalloonViewNames?.Count > 0)
+                    if (missingBalloonItems?.Count > 0)
                     {
                         CriticalityLevel_e severity = (taskPaneViewModel?.SeverityLevels.ContainsKey(severityRegValueName) ?? false) ? taskPaneViewModel.SeverityLevels[severityRegValueName] : CriticalityLevel_e.Low;
 
@@ -122,14 +121,14 @@ namespace DimIQ
                         {
                             Title = issueTitle,
                             Message = "The following balloons were not found:",
-                            IssueDetails = GetIssueTextFromDetails(dimIqAddin, drawingData, issueId, issueType, issueTitle, missingBalloonViewNames, severity, maxIgnoreLevel, swDwg, ref dimIqAddin._xmlDrawingData),
+                            IssueDetails = GetIssueTextFromDetails(dimIqAddin, drawingData, issueId, issueType, issueTitle, missingBalloonItems, severity, maxIgnoreLevel, swDwg, ref dimIqAddin._xmlDrawingData),
                             ImagePath = @"Images\IconMissingBalloon.png",
                             IssueType = issueType,
                             IssueId = issueId,
                             Severity = severity
                         };
 
-                        if (missingBalloonViewNames.Count > 1)
+                        if (missingBalloonItems.Count > 1)
                             m.Title = $"{m.Title}s";
 
                         messageList.Add(m);
@@ -691,8 +690,8 @@ namespace DimIQ
         public static void CheckAndNotify(ModelDoc2 swDwg, Dictionary<string, string> xmlDrawingData, int autoCheckLimit, bool validLicense, SwAddin dimIqAddin)
         {
             // The registry integer is cast straight to the enum, so stored values must match
-            // CriticalityLevel_e numbers. A missing value gives 2.
-            CriticalityLevel_e maxIgnoreLevel = (CriticalityLevel_e)AppSettings.GetRegValueInt("MaxIgnore", 2);
+            // CriticalityLevel_e numbers. A missing value gives Low.
+            CriticalityLevel_e maxIgnoreLevel = (CriticalityLevel_e)AppSettings.GetRegValueInt("MaxIgnore", (int)CriticalityLevel_e.Low);
 
             TaskPaneViewModel existingTaskPaneViewModel = dimIqAddin.GetTaskPaneViewModel();
 
@@ -752,8 +751,8 @@ namespace DimIQ
                 // build the messageText part of the code
                 var messageText = "";
 
-                var spellingErrorCount = 0;
-                var missingDataCount = 0;
+                var tableIssueCount = 0;
+                var datumIssueCount = 0;
                 var dimIssueCount = 0;
                 var spellingIssue = false;
                 var viewIssueCount = 0;
@@ -761,15 +760,14 @@ namespace DimIQ
                 foreach (var issue in messageListShown)
                 {
                     // Each count is keyed on IssueType_e and passed by position to
-                    // FoundIssuesMessage. Table issues go into spellingErrorCount and Datum issues
-                    // into missingDataCount, so the variable order must keep matching that call.
+                    // FoundIssuesMessage, so the variable order must keep matching that call.
                     if (issue.IssueType == IssueType_e.Table)
                     {
-                        spellingErrorCount += 1;
+                        tableIssueCount += 1;
                     }
                     else if (issue.IssueType == IssueType_e.Datum)
                     {
-                        missingDataCount += 1;
+                        datumIssueCount += 1;
                     }
                     else if (issue.IssueType == IssueType_e.Dim)
                     {
@@ -787,7 +785,7 @@ namespace DimIQ
                     }
                 }
 
-                var foundIssueText = StandardMessages.FoundIssuesMessage(spellingErrorCount, missingDataCount, dimIssueCount, spellingIssue, viewIssueCount);
+                var foundIssueText = StandardMessages.FoundIssuesMessage(tableIssueCount, datumIssueCount, dimIssueCount, spellingIssue, viewIssueCount);
 
                 var showInTaskPaneText = Environment.NewLine + Environment.NewLine;
 
@@ -833,7 +831,7 @@ namespace DimIQ
             {
                 detailsList.Add(new IssueDetails(swAddin, swDwg, issueId, issueType, issueTitle, issue, severity, maxIgnoreLevel, ref xmlDrawingData)
                 {
-                    IssueText = issue.ToString(),
+                    IssueText = issue,
                     CanZoomTo = showZoomTo
                 });
             }
@@ -899,7 +897,7 @@ namespace DimIQ
             var checkedSheets = drawingData.SheetIndiciesWithData.ToList();
             if (checkedSheets == null) return allSheets;
 
-            return allSheets.Except(checkedSheets).ToList(); ;
+            return allSheets.Except(checkedSheets).ToList();
         }
 
         /// <summary>
@@ -968,7 +966,6 @@ namespace DimIQ
                 // The task pane check is rerun so it picks up the data just stored for the
                 // previously unchecked sheets.
                 taskPaneViewModel.ExecuteCheckDrawing(null);
-                taskPaneViewModel = null;
             }
         }
 

@@ -152,7 +152,7 @@ namespace DimIQ
             CheckButtonEnabled = false;
             try
             {
-                var maxIgnoreLevel = (CriticalityLevel_e)AppSettings.GetRegValueInt(AppSettings.MAX_IGNORE_LVL, 2);
+                var maxIgnoreLevel = (CriticalityLevel_e)AppSettings.GetRegValueInt(AppSettings.MAX_IGNORE_LVL, (int)CriticalityLevel_e.Low);
                 var results = CheckMethods.GetDrawingIssueMessages(_swDwg, suppressIncompleteCheckToast, _swAddin, this, maxIgnoreLevel);
                 // null: the check waits behind the incomplete-check toast, whose click checks again.
                 if (results != null) CheckResults = new ObservableCollection<CheckIssueModel>(results);
