@@ -145,13 +145,13 @@ namespace DimIQ.Models
                         xmlData.IgoredItemDetails = new IgoredItemDetails[] { };
                     }
 
-                    var iggnoredItems = xmlData.IgoredItemDetails.ToList();
+                    var ignoredItems = xmlData.IgoredItemDetails.ToList();
                     // A skipped letter's IssueText is its letter alone, while its ignored item keeps the view and sheet of the item after the gap.
-                    var json = iggnoredItems.FirstOrDefault(x => (x.ToString() == this.IssueText || x.Item == this.IssueText) && x.IssueType == this._issueType.ToString());
+                    var existingItem = ignoredItems.FirstOrDefault(x => (x.ToString() == this.IssueText || x.Item == this.IssueText) && x.IssueType == this._issueType.ToString());
 
-                    if (isIgnored && json == null)
+                    if (isIgnored && existingItem == null)
                     {
-                        IgoredItemDetails igoredItem = new IgoredItemDetails
+                        IgoredItemDetails ignoredItem = new IgoredItemDetails
                         {
                             Item = this._issueDetails.Item,
                             SheetName = this._issueDetails.SheetName,
@@ -160,20 +160,20 @@ namespace DimIQ.Models
                             IssueTitle = this._issueTitle
                         };
 
-                        iggnoredItems.Add(igoredItem);
+                        ignoredItems.Add(ignoredItem);
                     }
                     else if (!isIgnored)
                     {
                         try
                         {
-                            iggnoredItems.Remove(json);
+                            ignoredItems.Remove(existingItem);
                         }
 
                         catch (Exception ex)
                         { }
                     }
 
-                    xmlData.IgoredItemDetails = iggnoredItems.ToArray();
+                    xmlData.IgoredItemDetails = ignoredItems.ToArray();
                     var xmlString = XmlData.SerializeXMLDrawingData(xmlData);
 
                     ThirdPartyStorage.WriteDataToDictionary(_swDwg, xmlString, ref _xmlDrawingData);
@@ -216,7 +216,7 @@ namespace DimIQ.Models
 
                 if(!zoomedToItem)
                 {
-                    zoomedToItem = SwxMethods.General.ZoomToGTol(_swDwg, _issueDetails);
+                    zoomedToItem = General.ZoomToGTol(_swDwg, _issueDetails);
                 }
             }
 

@@ -462,8 +462,7 @@ namespace DimIQ.Swx
                         if (balloon.TagName == INSP_TAG_NAME)
                         {
                             //Check if balloon number matches
-                            Note swNote = (Note
-                                )swAnn.GetSpecificAnnotation();
+                            Note swNote = (Note)swAnn.GetSpecificAnnotation();
                             if (swNote.GetText() == inspBalloon.Number.ToString())
                             {
                                 // If several balloons in a view carry this number, the last one
@@ -628,7 +627,7 @@ namespace DimIQ.Swx
         public static int RemoveAllBalloons(SwAddin swAddin, ModelDoc2 swDwg, bool preserveDimIds = false)
         {
             Note balloon = null;
-            Note prevBalloon = null;
+            Note nextBalloon = null;
             DrawingDoc swDwgDoc = (DrawingDoc)swDwg;
             var currentSheetName = ((Sheet)swDwgDoc.GetCurrentSheet()).GetName();
             string[] sheetNames = swDwgDoc.GetSheetNames();
@@ -654,10 +653,8 @@ namespace DimIQ.Swx
                 // and the original sheet restored.
                 try
                 {
-                    //Get first view
-                    View swView = (View)swDwgDoc.GetFirstView();
                     //Loop thru views on sheet
-                    swView = (View)swDwgDoc.GetFirstView();
+                    View swView = (View)swDwgDoc.GetFirstView();
                     if (swView is not null)
                     {
                         do
@@ -671,24 +668,24 @@ namespace DimIQ.Swx
                                 {
                                     // Cleared on each pass so a note that is kept advances through
                                     // GetNext below.
-                                    prevBalloon = null;
+                                    nextBalloon = null;
                                     if (balloon.TagName is not null)
                                     {
-                                        Annotation ballonAnnotation = (Annotation)balloon.GetAnnotation();
+                                        Annotation balloonAnnotation = (Annotation)balloon.GetAnnotation();
                                         if (balloon.TagName == INSP_TAG_NAME)
                                         {
                                             //Delete balloon
-                                            ballonAnnotation.Select(false);
+                                            balloonAnnotation.Select(false);
                                             // The next note is taken before deleting, so the walk
                                             // continues from a note that still exists.
-                                            prevBalloon = (Note)balloon.GetNext();
+                                            nextBalloon = (Note)balloon.GetNext();
                                             balloon = null;
                                             swDwg.EditDelete();
                                             balloonCount += 1;
                                         }
                                     }
 
-                                    if (prevBalloon == null)
+                                    if (nextBalloon == null)
                                     {
                                         if (balloon != null)
                                         {
@@ -697,17 +694,15 @@ namespace DimIQ.Swx
                                     }
                                     else
                                     {
-                                        balloon = prevBalloon;
+                                        balloon = nextBalloon;
                                     }
 
-                                } while (!(balloon is null))
-                                    ;
+                                } while (balloon is not null);
                             }
 
                             swView = (View)swView.GetNextView();
 
-                        } while (swView is not null)
-                            ;
+                        } while (swView is not null);
                     }
 
                 }

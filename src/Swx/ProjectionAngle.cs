@@ -36,13 +36,13 @@ namespace DimIQ.Swx
                 // value means first angle, zero means third angle.
                 bool firstAngle = Convert.ToBoolean(((double[])sheet.GetProperties())[4]);
 
-                View firstView = swDrawing.GetFirstView();
+                View swView = swDrawing.GetFirstView();
 
-                while (firstView != null)
+                while (swView != null)
                 {
                     // Only these four view types are judged. Every other type, including the
                     // sheet's own view, goes straight to the next view.
-                    switch (firstView.Type)
+                    switch (swView.Type)
                     {
                         case (int)swDrawingViewTypes_e.swDrawingProjectedView:
                         case (int)swDrawingViewTypes_e.swDrawingRelativeView:
@@ -50,29 +50,29 @@ namespace DimIQ.Swx
                         case (int)swDrawingViewTypes_e.swDrawingSectionView:
                             break;
                         default:
-                            firstView = firstView.GetNextView();
+                            swView = swView.GetNextView();
                             continue;
                     }
 
                     // A view with no base view has nothing it was projected from, so it is
                     // skipped.
-                    View baseview = firstView.GetBaseView();
+                    View baseview = swView.GetBaseView();
                     if (baseview != null)
                     {
-                        if (firstView.GetAlignment() == ProjectedAlignment)
+                        if (swView.GetAlignment() == ProjectedAlignment)
                         {
                             Orientation_e parentOrientation = GetViewOrientation(baseview);
-                            Orientation_e currentOrientation = GetViewOrientation(firstView);
+                            Orientation_e currentOrientation = GetViewOrientation(swView);
 
                             // A view that is not square to a principal axis cannot be judged, so
                             // it is never reported.
                             if (parentOrientation == Orientation_e.Unknown || currentOrientation == Orientation_e.Unknown)
                             {
-                                firstView = firstView.GetNextView();
+                                swView = swView.GetNextView();
                                 continue;
                             }
 
-                            double[] pt = (double[])firstView.Position;
+                            double[] pt = (double[])swView.Position;
                             double[] ptp = (double[])baseview.Position;
                             double x = pt[0], y = pt[1], px = ptp[0], py = ptp[1];
 
@@ -154,13 +154,13 @@ namespace DimIQ.Swx
                                 invalidDetails.Add(new Details
                                 {
                                     SheetName = DimIQ.SwxMethods.General.GetSheetNameByIndex(swDwg, sheetIndex),
-                                    ViewName = firstView.Name
+                                    ViewName = swView.Name
                                 });
                             }
                         }
                     }
 
-                    firstView = firstView.GetNextView();
+                    swView = swView.GetNextView();
                 }
             }
             catch (Exception)
