@@ -158,16 +158,16 @@ namespace DimIQ.Swx
                                     {
                                         for (int j = 0; j < swTableAnnotation.RowCount; j++)
                                         {
-                                            string item2 = swTableAnnotation[j, i];
+                                            string cellText = swTableAnnotation[j, i];
                                             // Only cells that parse as whole numbers are kept, so
                                             // header rows, blanks and entries like "1.1" or "A"
                                             // drop out. Surrounding spaces still parse, which is
                                             // why the stored value is trimmed.
-                                            if (int.TryParse(item2, out int res))
+                                            if (int.TryParse(cellText, out int res))
                                             {
                                                 lst.Add(new Details()
                                                 {
-                                                    Item = item2.Trim(),
+                                                    Item = cellText.Trim(),
                                                     ItemName = swTableAnnotation.GetAnnotation().GetName(),
                                                     SheetName = strSheet,
                                                     ViewName = swView.Name
@@ -534,14 +534,14 @@ namespace DimIQ.Swx
                     // parent's scale.
                     bool useScale = Convert.ToBoolean(swView.UseSheetScale) | swView.UseParentScale;
                     bool flatP = swView.IsFlatPatternView();
-                    swDrawingViewTypes_e swView_type = (swDrawingViewTypes_e)swView.Type;
+                    swDrawingViewTypes_e viewType = (swDrawingViewTypes_e)swView.Type;
 
                     Details detail = new Details { SheetName = strSheet, ViewName = swView.Name };
                     ProjectionArrow arrow = swView.GetProjectionArrow();
                     // A projection arrow label takes precedence over a detail or section label.
                     // The view is listed even when no label string comes back, with Item left
                     // null.
-                    if (arrow != null || swView_type == swDrawingViewTypes_e.swDrawingDetailView || swView_type == swDrawingViewTypes_e.swDrawingSectionView)
+                    if (arrow != null || viewType == swDrawingViewTypes_e.swDrawingDetailView || viewType == swDrawingViewTypes_e.swDrawingSectionView)
                     {
                         if (arrow != null)
                         {
@@ -550,18 +550,18 @@ namespace DimIQ.Swx
                                 detail.Item = label.Trim();
                             }
                         }
-                        else if (swView_type == swDrawingViewTypes_e.swDrawingDetailView)
+                        else if (viewType == swDrawingViewTypes_e.swDrawingDetailView)
                         {
-                            DetailCircle detail2 = swView.GetDetail();
-                            if (detail2 != null)
+                            DetailCircle detailCircle = swView.GetDetail();
+                            if (detailCircle != null)
                             {
-                                if (detail2.GetLabel() is string label)
+                                if (detailCircle.GetLabel() is string label)
                                 {
                                     detail.Item = label.Trim();
                                 }
                             }
                         }
-                        else if (swView_type == swDrawingViewTypes_e.swDrawingSectionView)
+                        else if (viewType == swDrawingViewTypes_e.swDrawingSectionView)
                         {
                             DrSection section = swView.GetSection();
                             if (section != null)
@@ -577,7 +577,7 @@ namespace DimIQ.Swx
                         labelledViews.Add(detail);
                     }
                     // Detail and section views are never reported as scale mismatches.
-                    if (!useScale && swView_type != swDrawingViewTypes_e.swDrawingDetailView && swView_type != swDrawingViewTypes_e.swDrawingSectionView)
+                    if (!useScale && viewType != swDrawingViewTypes_e.swDrawingDetailView && viewType != swDrawingViewTypes_e.swDrawingSectionView)
                     {
                         // FlatPattern runs parallel to MismatchScaleViews.Details: the flag at
                         // each index belongs to the view at the same index. Both lists must always
@@ -638,11 +638,11 @@ namespace DimIQ.Swx
                         string dimName = swAnn.GetName();
 
                         bool outOfTolerance = false;
-                        double giveTolerance = 0;
+                        double dimValue = 0;
                         double[] tolVal = new double[2];
                         // The default text is "0". Dimensions other than diameter, linear or
                         // ordinate keep it and are never flagged out of tolerance.
-                        string outputText = giveTolerance.ToString();
+                        string outputText = dimValue.ToString();
                         if (swDispDim.Type2 == (int)swDimensionType_e.swDiameterDimension || swDispDim.Type2 == (int)swDimensionType_e.swLinearDimension || swDispDim.Type2 == (int)swDimensionType_e.swOrdinateDimension)
                         {
                             Dimension swDim = (Dimension)swDispDim.GetDimension2(0);
@@ -651,17 +651,17 @@ namespace DimIQ.Swx
                                 // GetSystemValue2 returns metres, so multiplying by 1000 gives
                                 // millimetres: 0.025 becomes 25. GetMinMaxTolerance scales its
                                 // limits the same way, so both sides of the check are in mm.
-                                giveTolerance = swDim.GetSystemValue2("") * 1000;
+                                dimValue = swDim.GetSystemValue2("") * 1000;
                                 tolVal = GetMinMaxTolerance(swDispDim);
 
-                                outputText = HelperMethods.GetDimTextWithTolerance(tolVal[0], tolVal[1], giveTolerance);
+                                outputText = HelperMethods.GetDimTextWithTolerance(tolVal[0], tolVal[1], dimValue);
 
                                 // Only a positive [2] runs the threshold check. A dimension
                                 // without a tolerance object returns zeros and is never flagged
                                 // here.
                                 if (tolVal[2] > 0)
                                 {
-                                    outOfTolerance = HelperMethods.IsOutOfTolerance(giveTolerance, tolVal[2], tolerances, fitClass);
+                                    outOfTolerance = HelperMethods.IsOutOfTolerance(dimValue, tolVal[2], tolerances, fitClass);
                                 }
                             }
                         }
@@ -884,7 +884,7 @@ namespace DimIQ.Swx
                     if (validViews.Contains(swDim?.GetFeatureOwner()?.Name))
                     {
                         Annotation swAnn = (Annotation)swDispDim.GetAnnotation();
-                        string str = swDim?.Name ?? "<unnamed>";
+                        string dimName = swDim?.Name ?? "<unnamed>";
 
                         string viewName = swDim?.GetFeatureOwner()?.Name ?? "<unknown>";
 
@@ -893,7 +893,7 @@ namespace DimIQ.Swx
                             lst.Add(new Details
                             {
                                 Item = swDispDim.GetText(1),
-                                ItemName = str,
+                                ItemName = dimName,
                                 SheetName = strSheet,
                                 ViewName = viewName
                             });
