@@ -17,8 +17,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media;
-using static System.Net.Mime.MediaTypeNames;
-using Application = System.Windows.Application;
 using Path = System.IO.Path;
 
 namespace DimIQ {
@@ -386,20 +384,20 @@ namespace DimIQ {
 
         public static bool ImportSettings() {
 
-            OpenFileDialog choofdlog = new OpenFileDialog() {
+            OpenFileDialog openFileDialog = new OpenFileDialog() {
                 Title = "Import Settings",
                 Filter = $"{APPNAME} Settings (*.reg)|*.reg",
                 Multiselect = false
             };
 
             // A cancelled dialog leaves FileName empty.
-            choofdlog.ShowDialog();
-            if (choofdlog.FileName == "" || choofdlog.FileName == null) return false;
+            openFileDialog.ShowDialog();
+            if (openFileDialog.FileName == "" || openFileDialog.FileName == null) return false;
 
             try {
                 // reg.exe runs in a separate process that is not awaited. A true result means it
                 // was started, not that the import succeeded.
-                Process.Start("reg.exe", $"import \"{choofdlog.FileName}\"")?.Dispose();
+                Process.Start("reg.exe", $"import \"{openFileDialog.FileName}\"")?.Dispose();
             } catch (Exception) {
                 throw;
             }
@@ -408,7 +406,7 @@ namespace DimIQ {
 
         public static string ExportSettings(bool validLicense) {
 
-            SaveFileDialog choofdlog = new SaveFileDialog() {
+            SaveFileDialog saveFileDialog = new SaveFileDialog() {
                 Title = $"Export {APPNAME} Settings",
                 Filter = $"{APPNAME} Settings (*.reg)|*.reg",
                 DefaultExt = "reg",
@@ -417,21 +415,21 @@ namespace DimIQ {
             };
 
             // Cancelling keeps the preset FileName, so the dialog's result decides.
-            if (choofdlog.ShowDialog() != true || choofdlog.FileName == "" || choofdlog.FileName == null) return "";
+            if (saveFileDialog.ShowDialog() != true || saveFileDialog.FileName == "" || saveFileDialog.FileName == null) return "";
 
             // The file is deleted so the first section gets the header and the file starts with a
             // fresh UTF-16 byte-order mark.
-            if (File.Exists(choofdlog.FileName)) File.Delete(choofdlog.FileName);
-            ExportSettingsToRegFile(SETTINGS_KEY_PATH, choofdlog.FileName);
+            if (File.Exists(saveFileDialog.FileName)) File.Delete(saveFileDialog.FileName);
+            ExportSettingsToRegFile(SETTINGS_KEY_PATH, saveFileDialog.FileName);
             // The tolerance section is appended to the same file, after the settings section, and
             // each row, a subkey of it, after that.
             if (validLicense) {
-                ExportSettingsToRegFile(TOLERANCE_KEY_PATH, choofdlog.FileName); //apply only if license is valid//[33412-4851]//[33412-4851]
+                ExportSettingsToRegFile(TOLERANCE_KEY_PATH, saveFileDialog.FileName); //apply only if license is valid//[33412-4851]//[33412-4851]
                 using (RegistryKey tolKey = Registry.CurrentUser.OpenSubKey(TOLERANCE_KEY_PATH))
-                    foreach (string rowName in tolKey.GetSubKeyNames()) ExportSettingsToRegFile(TOLERANCE_KEY_PATH + "\\" + rowName, choofdlog.FileName);
+                    foreach (string rowName in tolKey.GetSubKeyNames()) ExportSettingsToRegFile(TOLERANCE_KEY_PATH + "\\" + rowName, saveFileDialog.FileName);
             }
 
-            var desiredDirectory = Path.GetDirectoryName(choofdlog.FileName);
+            var desiredDirectory = Path.GetDirectoryName(saveFileDialog.FileName);
             // Returns the folder of the exported file, or an empty string when the dialog was
             // cancelled.
             return desiredDirectory;

@@ -13,7 +13,7 @@ namespace DimIQ
         {
             var versionInstalled = FindInstalledVersion(appName);
 
-            if (GetVersionWithoutPatch(versionInstalled) < GetVersionWithoutPatch(latestVersion))
+            if (GetVersionNumber(versionInstalled) < GetVersionNumber(latestVersion))
             {
                 Action onClickAction = () => { Process.Start("https://vendor.example/downloads"); };
                 HelperMethods.ShowToast(appName + " Update Available",
@@ -68,7 +68,7 @@ namespace DimIQ
         /// below 2.0.0's 20000. A patch longer than two digits becomes 99, so "1.2.123" gives
         /// 10299. The version needs at least three dot-separated parts.
         /// </summary>
-        private static int GetVersionWithoutPatch(string version)
+        private static int GetVersionNumber(string version)
         {
             // A missing version maps to 999, which is below 10201. An app that is not installed
             // therefore still gets the update toast.

@@ -344,8 +344,8 @@ namespace DimIQ.AppSettingsDB
     {
         public override Dictionary<string, int> ReadJson(JsonReader reader, Type objectType, Dictionary<string, int> existingValue, bool hasExistingValue, JsonSerializer serializer)
         {
-            var unquotedJsonString = ((string)reader.Value).Replace("'", "\"");
-            return JsonConvert.DeserializeObject<Dictionary<string, int>>(unquotedJsonString);
+            var doubleQuotedJsonString = ((string)reader.Value).Replace("'", "\"");
+            return JsonConvert.DeserializeObject<Dictionary<string, int>>(doubleQuotedJsonString);
         }
 
         public override void WriteJson(JsonWriter writer, Dictionary<string, int> value, JsonSerializer serializer)
