@@ -139,7 +139,7 @@ namespace DimIQ
         public static string GetDimTextWithTolerance(double minTol, double maxTol, double dimValue)
         {
 
-            ///Build the Dimension text to use in the report:
+            // Build the Dimension text to use in the report:
             string dimTextWithTol = dimValue.ToString() + " mm";
 
             // For example, 10 with ±0.1 gives "10 mm±0.1". 10 with +0.2/-0.1 gives "10 mm+0.2 /
@@ -171,7 +171,7 @@ namespace DimIQ
                         MessageBoxImage.Error);
 
                 };
-                HelperMethods.ShowToast("Dim IQ Error", ex.Message + Environment.NewLine + ex.InnerException?.Message,
+                ShowToast("Dim IQ Error", ex.Message + Environment.NewLine + ex.InnerException?.Message,
                     NotificationType.Error, onClickAction);
             }
         }

@@ -1,8 +1,5 @@
 using System;
-using System.Diagnostics.CodeAnalysis;
 using System.Windows.Input;
-using DimIQ.Models;
-using DimIQ;
 
 namespace DimIQ
 {

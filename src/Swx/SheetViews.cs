@@ -1,10 +1,3 @@
-using System.Runtime.CompilerServices;
-using System.Windows;
-using DimIQ;
-using SolidWorks.Interop.sldworks;
-using SolidWorks.Interop.swconst;
-using static DimIQ.SwxMethods.General;
-
 namespace DimIQ.Swx
 {
     /// <summary>
