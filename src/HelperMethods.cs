@@ -118,7 +118,7 @@ namespace DimIQ
         public static bool IsOutOfTolerance(double featureSize, double fullTol, List<ToleranceModel> tolerances,
             string fitClass)
         {
-            var result = Enum.TryParse(fitClass, true, out ToleranceClass toleranceClass);
+            Enum.TryParse(fitClass, true, out ToleranceClass toleranceClass);
 
             if (featureSize > 0 && featureSize <= tolerances[0].MinSize)
             {

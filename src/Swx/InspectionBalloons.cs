@@ -446,7 +446,6 @@ namespace DimIQ.Swx
             while (swView != null)
             {
 
-                double[] viewPos = (double[])swView.Position;
                 // Reset per view, so a balloon found in one view never pairs with an item in
                 // another.
                 double[] balloonPos = null;
@@ -489,7 +488,6 @@ namespace DimIQ.Swx
                         {
                             //Get annotation object from display dimension
                             Annotation swAnn = (Annotation)swDispDim.GetAnnotation();
-                            DisplayData swDispData = (DisplayData)swDispDim.GetDisplayData();
 
                             //Get annotation position of dimension
                             double[] textPos = (double[])swAnn.GetPosition();
@@ -848,8 +846,7 @@ namespace DimIQ.Swx
             if (layer == null)
                 return;
 
-            var vis = layer.Visible;
-            layer.Visible = !vis;
+            layer.Visible = !layer.Visible;
         }
 
         // Look at the balloon list. For the ones that were specified position, update the PosOffset in the supplied drawingData object.
@@ -907,8 +904,6 @@ namespace DimIQ.Swx
             //Loop through views
             while (swView != null)
             {
-
-                double[] viewPos = (double[])swView.Position;
 
                 //Check each balloon
                 balloon = (Note)swView.GetFirstNote();

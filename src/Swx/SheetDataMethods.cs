@@ -163,7 +163,7 @@ namespace DimIQ.Swx
                                             // header rows, blanks and entries like "1.1" or "A"
                                             // drop out. Surrounding spaces still parse, which is
                                             // why the stored value is trimmed.
-                                            if (int.TryParse(cellText, out int res))
+                                            if (int.TryParse(cellText, out _))
                                             {
                                                 lst.Add(new Details()
                                                 {
